@@ -191,7 +191,7 @@ namespace LoggerInterface
         /// <param name="args">Arguments to format.</param>
         public void LogInfo(CallInfo callerInfo, string format, params object[] args)
         {
-            this.LogGenericEvent(callerInfo, TraceEventType.Information, GenericEvent.Info, LogOptions.None, format, args);
+            this.LogGenericEvent(callerInfo, TraceEventType.Information, GenericEvent.Information, LogOptions.None, format, args);
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace LoggerInterface
             // message.
             this.IgnoreExceptions(() =>
              {
-                 var eventObject = this.GetEventObject(GenericEvent.Info);
+                 var eventObject = this.GetEventObject(GenericEvent.Information);
                  // With no args the format is used as is, so braces in plain text do not make
                  // string.Format throw.
                  var message = args.Any() ? string.Format(format, args) : format;
@@ -224,7 +224,7 @@ namespace LoggerInterface
         /// <param name="args">Arguments to format.</param>
         public void LogInfo(CallInfo callerInfo, LogOptions logOptions, string format, params object[] args)
         {
-            this.LogGenericEvent(callerInfo, TraceEventType.Information, GenericEvent.Info, logOptions, format, args);
+            this.LogGenericEvent(callerInfo, TraceEventType.Information, GenericEvent.Information, logOptions, format, args);
         }
 
         /// <summary>
@@ -437,7 +437,7 @@ namespace LoggerInterface
                         // Example: "Assertion failure at Foo.cs:42\nbad state." when the message
                         // is "bad state".
                         assertMessage = string.Format("Assertion failure at {0}:{1}\n{2}.", callerInfo.FilePath, callerInfo.LineNumber, message);
-                        this.LogGenericEvent(callerInfo, TraceEventType.Error, GenericEvent.Assert, LogOptions.None, assertMessage);
+                        this.LogGenericEvent(callerInfo, TraceEventType.Error, GenericEvent.AssertionHit, LogOptions.None, assertMessage);
 
                         LoggerBaseMetrics.LogLoggerBaseAssertionHit(this.metricsEmitter, callerInfo.ComponentName, callerInfo.MethodName, LoggerBaseMetrics.LoggerBaseAssertionHitAnnotations(callerInfo.FilePath, callerInfo.LineNumber.ToString(), message));
                     });
@@ -696,8 +696,8 @@ namespace LoggerInterface
         {
             this.IgnoreExceptions(() =>
             {
-                // LogFullMessage skips splitting and sends the whole message as a single event.
-                if (options.HasFlag(LogOptions.LogFullMessage))
+                // NoChunking skips splitting and sends the whole message as a single event.
+                if (options.HasFlag(LogOptions.NoChunking))
                 {
                     this.LogEventInternalByChunk(callerInfo, traceLevel, eventObject, message);
                     return;
@@ -805,7 +805,7 @@ namespace LoggerInterface
                     // Each exception writes two events: the specific exception event and a generic
                     // Error or UnknownException event.
                     this.LogEventInternal(callerInfo, exceptionTraceEventType, exceptionEventObject, exceptionMessageToLog, LogOptions.None);
-                    this.LogGenericEvent(callerInfo, exceptionTraceEventType, knownException ? GenericEvent.Error : GenericEvent.UnknownException, LogOptions.None, exceptionMessageToLog);
+                    this.LogGenericEvent(callerInfo, exceptionTraceEventType, knownException ? GenericEvent.Error : GenericEvent.UnhandledException, LogOptions.None, exceptionMessageToLog);
 
                     // Exact type match only; a subclass of a listed type is not counted.
                     if (CodeBugs.Contains(e.GetType()))
