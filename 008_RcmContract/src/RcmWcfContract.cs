@@ -5,6 +5,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using System.Xml;
+using Microsoft.RecoveryServices.RecoveryProviderService.Constants;
 
 namespace RcmContract
 {

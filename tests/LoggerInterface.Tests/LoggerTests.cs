@@ -60,7 +60,7 @@ namespace LoggerInterface.Tests
             var context = new TestContext { ClientRequestId = "req-1" };
             logger.SetLogContext(context);
 
-            await Task.Delay(10).ConfigureAwait(false);
+            await Task.Delay(10);
 
             Assert.Same(context, logger.GetLogContext());
             Assert.Equal("req-1", logger.GetClientRequestId());
