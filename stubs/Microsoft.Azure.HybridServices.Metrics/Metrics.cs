@@ -14,11 +14,6 @@ namespace Microsoft.Azure.HybridServices.Metrics
 
         void Log(string metricName, long metricValue, OrderedDictionary dimensions, OrderedDictionary annotations);
     }
-}
-
-namespace MetricsHelper
-{
-    using Microsoft.Azure.HybridServices.Metrics;
 
     public interface IMetricsConfiguration
     {
@@ -51,5 +46,18 @@ namespace MetricsHelper
                 File.AppendAllText(this.configuration.MetricsFilePath, $"{metricName}\t{metricValue}\t{Join(dimensions)}\t{Join(annotations)}{Environment.NewLine}");
             }
         }
+    }
+}
+
+namespace MetricsHelper
+{
+    using Microsoft.Azure.HybridServices.Metrics;
+
+    /// <summary>
+    /// A metrics configuration that names the file the metrics go to.
+    /// </summary>
+    public class MetricsConfiguration : IMetricsConfiguration
+    {
+        public string MetricsFilePath { get; set; }
     }
 }
