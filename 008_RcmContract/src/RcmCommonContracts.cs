@@ -44,8 +44,22 @@ namespace RcmContract
     public class RcmJob
     {
         public string Id { get; set; }
+        public RcmJobStatus Status { get; set; }
 
         public override string ToString() => RcmDataContractUtils.RcmSafeToString(this);
+    }
+
+    /// <summary>
+    /// A gateway service's registration; GetGatewayService answers it back by Id.
+    /// </summary>
+    public class RegisterGatewayServiceInput
+    {
+        public string Id { get; set; }
+    }
+
+    public class GatewayServiceDetails
+    {
+        public string Id { get; set; }
     }
 
     /// <summary>

@@ -44,7 +44,6 @@ namespace RcmContract
     public class EnableProtectionToAzureInput { }
     public class EnumerateMachinesUsingBiosIdInput { }
     public class FetchSourceClusterDetailsInput { }
-    public class GatewayServiceDetails { }
     public class GatewaySetResyncRequiredInput { }
     public class GetGroupRecoveryPointDetailsForAzureInput { }
     public class GetOnPremToAzureReplicationAgentSettingsInput { }
@@ -78,7 +77,6 @@ namespace RcmContract
     public class RcmReplicationPairDetails { }
     public class RecoveryPointDetailsForAzure { }
     public class RegisterAzureSiteRecoveryClusterInput { }
-    public class RegisterGatewayServiceInput { }
     public class RegisterMachineInput { }
     public class RegisterOnPremToAzureReplicationAgentInput { }
     public class RegisterSourceAgentInput { }

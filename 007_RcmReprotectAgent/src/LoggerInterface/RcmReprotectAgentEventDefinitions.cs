@@ -2,6 +2,7 @@ namespace RcmReprotectAgent.LoggerInterface
 {
     using System.Collections.Generic;
     using System.Diagnostics;
+    using RcmReplicationAgent.LoggerInterface;
     using System.Globalization;
 
     /// <summary>

@@ -98,7 +98,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                 var differentialFileToDelete = new DifferentialFileToDelete(
                                                                 differentialFile.ChangeLogFile.Name);
 
-                LoggerInstance.LogInfo($"Applying '{differentialFile.DifferentialFileName}' to target device '{this.TargetDeviceId}''.");
+                LoggerInstance.LogInfo(CallInfo.Site(), $"Applying '{differentialFile.DifferentialFileName}' to target device '{this.TargetDeviceId}''.");
 
                 // Perform pre-checks to determine if we should retry apply,
                 // safely skip the file or fail permanently.
@@ -184,7 +184,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                                         // catch.
                                         string errorMessage = $"Received settings changed notification." +
                                                                $"Cancelling file '{differentialFile.DifferentialFileName}' apply operation.";
-                                        LoggerInstance.LogWarning(errorMessage);
+                                        LoggerInstance.LogWarning(CallInfo.Site(), errorMessage);
                                         this.PipelineCancellationTokenSource.Cancel();
                                         throw new OperationCanceledException(errorMessage);
                                     }
@@ -196,7 +196,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                                     {
                                         string errorMessage = "Received cancellation request." +
                                                                $"Cancelling file '{differentialFile.DifferentialFileName}' apply operation.";
-                                        LoggerInstance.LogWarning(errorMessage);
+                                        LoggerInstance.LogWarning(CallInfo.Site(), errorMessage);
                                         throw new OperationCanceledException(errorMessage);
                                     }
 
@@ -267,13 +267,13 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                         break;
 
                     case DifferentialApplyType.Stop:
-                        LoggerInstance.LogError("Cannot apply differentials further.");
+                        LoggerInstance.LogError(CallInfo.Site(), "Cannot apply differentials further.");
                         this.PipelineCancellationTokenSource.Cancel();
                         // no need to mention any additional error details.
                         throw new OperationCanceledException();
 
                     case DifferentialApplyType.StopAndSetResyncRequired:
-                        LoggerInstance.LogError($"Cannot apply differentials further, setting resync required " +
+                        LoggerInstance.LogError(CallInfo.Site(), $"Cannot apply differentials further, setting resync required " +
                                                 $"with details: '{applyDetails.ResyncRequiredDetails}'.");
                         // This is expected to throw. The following break is reached only if it
                         // returns, in which case the file is treated as done.
@@ -284,7 +284,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                         Debug.Assert(false, $"Incomplete SwitchCase - Forgot to add support for '{applyDetails.ApplyType}'");
                         string errorString = $"Forgot to add handler for " +
                                                                 $"'{applyDetails.ApplyType}'.";
-                        LoggerInstance.LogError(errorString);
+                        LoggerInstance.LogError(CallInfo.Site(), errorString);
                         throw new NotImplementedException(errorString);
                 }
 
@@ -292,7 +292,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
             }
             catch (Exception ex)
             {
-                LoggerInstance.LogException(ex);
+                LoggerInstance.LogException(CallInfo.Site(), ex);
                 // Every failure, including cancellation, stops the whole pipeline before
                 // rethrowing, so later files are never applied out of order after a failed one.
                 this.PipelineCancellationTokenSource.Cancel();
@@ -366,7 +366,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                                                    $"did not match with the hash computed from the changes applied to the disk " +
                                                    $"'{targetDiskMD5Hash}' for the same change " +
                                                    $"record: {changeRecord}";
-                                LoggerInstance.LogError(errorMessage);
+                                LoggerInstance.LogError(CallInfo.Site(), errorMessage);
 
                                 // There is no point in continuing the drain in this case so throw.
                                 throw RcmReprotectAgentException.ChangeRecordDataIntegrityValidationFailed();
@@ -388,7 +388,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
             }
             catch (Exception ex)
             {
-                LoggerInstance.LogException(
+                LoggerInstance.LogException(CallInfo.Site(),
                     ex,
                     $"Deletion of '{diffFile.ChangeLogFile.Name}' failed, aborting the pipleine.");
                 this.PipelineCancellationTokenSource.Cancel();
@@ -423,7 +423,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
             }
             catch (Exception ex)
             {
-                LoggerInstance.LogError($"Write to target device '{targetDeviceName} ('{this.TargetDeviceId}')'" +
+                LoggerInstance.LogError(CallInfo.Site(), $"Write to target device '{targetDeviceName} ('{this.TargetDeviceId}')'" +
                     $" failed with exception '{ex}'.");
                 this.PipelineCancellationTokenSource.Cancel();
                 throw RcmReprotectAgentException.TargetDiskWriteFailure(targetDeviceName);
@@ -464,7 +464,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                     {
                         string errorMessage = $"Change record No: {recordNumber} contains change of zero length !!!\n" +
                                               $"Change record: {change}";
-                        LoggerInstance.LogError(errorMessage);
+                        LoggerInstance.LogError(CallInfo.Site(), errorMessage);
                         throw RcmReprotectAgentException.ChangeRecordEmpty();
                     }
 
@@ -475,7 +475,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                         string errorMessage =
                             $"Change record No: {recordNumber} exceeds the target disk size !!!\n" +
                             $"Change record: {change}";
-                        LoggerInstance.LogError(errorMessage);
+                        LoggerInstance.LogError(CallInfo.Site(), errorMessage);
                         throw RcmReprotectAgentException.WriteExceedsTargetDiskCapacity();
                     }
 
@@ -487,7 +487,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                         string errorMessage =
                             $"Change record No: {recordNumber} exceeds the source disk size !!!\n" +
                             $"Change record: {change}";
-                        LoggerInstance.LogError(errorMessage);
+                        LoggerInstance.LogError(CallInfo.Site(), errorMessage);
                         throw RcmReprotectAgentException.WriteExceedsSourceDiskCapacity();
                     }
 
@@ -504,7 +504,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                                                   $"as it contains non monontionic sequence ID.\n" +
                                                   $"Sequence number delta: '{change.SequenceDelta}'\n" +
                                                   $"Previous sequence number: '{currentSequenceNumberDelta}'.";
-                            LoggerInstance.LogError(errorMessage);
+                            LoggerInstance.LogError(CallInfo.Site(), errorMessage);
                             throw RcmReprotectAgentException.ChangeRecordNotInSequence();
                         }
 
@@ -514,7 +514,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                                                   $"as it contains decreasing time delta.\n" +
                                                   $"Time delta: '{change.TimeDelta}'\n" +
                                                   $"Previous time delta: '{currentTimeDelta}'.";
-                            LoggerInstance.LogError(errorMessage);
+                            LoggerInstance.LogError(CallInfo.Site(), errorMessage);
                             throw RcmReprotectAgentException.ChangeRecordNotInSequence();
                         }
                     }
@@ -539,7 +539,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                 string errorString = $"Target disk '{this.TargetDeviceId}' is missing!!!" +
                     $"\nSource machine ID: '{this.SourceMachineId}' Source disk ID: '{this.SourceDeviceId}'" +
                      " Replication will be blocked.";
-                LoggerInstance.LogError(errorString);
+                LoggerInstance.LogError(CallInfo.Site(), errorString);
 
                 // Throw
                 throw RcmReprotectAgentException.TargetDeviceMissing(
@@ -579,7 +579,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Applier.Impl
                     // Is online or unable to find out, client should raise resync-required.
                     string errorString = $"Target device '{targetDeviceName} is online." +
                                     $"A resynchronization will be required.";
-                    LoggerInstance.LogError(errorString);
+                    LoggerInstance.LogError(CallInfo.Site(), errorString);
                     throw RcmReprotectAgentException.TargetDiskIsOnline(targetDeviceName);
             }
 

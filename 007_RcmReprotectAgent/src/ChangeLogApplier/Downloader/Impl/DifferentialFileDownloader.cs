@@ -63,14 +63,14 @@ namespace RcmReprotectAgent.ChangeLogApplier.Downloader.Impl
             // to the caller.
             try
             {
-                LoggerInstance.LogInfo($"Downloading '{differentialFile.DifferentialFileName}'.");
+                LoggerInstance.LogInfo(CallInfo.Site(), $"Downloading '{differentialFile.DifferentialFileName}'.");
 
                 // Check if cancellation requested.
                 if (CancellationToken.IsCancellationRequested)
                 {
                     string message = $"Received cancellation request." +
                                     $"Cancelling file '{differentialFile.DifferentialFileName}' download.";
-                    LoggerInstance.LogWarning(message);
+                    LoggerInstance.LogWarning(CallInfo.Site(), message);
                     throw new OperationCanceledException(message);
                 }
 
@@ -80,7 +80,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Downloader.Impl
                 {
                     string message = $"Received settings changed notification." +
                                      $"Cancelling file '{differentialFile.DifferentialFileName}' download.";
-                    LoggerInstance.LogWarning(message);
+                    LoggerInstance.LogWarning(CallInfo.Site(), message);
                     PipelineCancellationTokenSource.Cancel();
                     throw new OperationCanceledException(message);
                 }
@@ -107,7 +107,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Downloader.Impl
             }
             catch (Exception exception)
             {
-                LoggerInstance.LogException(exception);
+                LoggerInstance.LogException(CallInfo.Site(), exception);
 
                 // Stop processing
                 PipelineCancellationTokenSource.Cancel();

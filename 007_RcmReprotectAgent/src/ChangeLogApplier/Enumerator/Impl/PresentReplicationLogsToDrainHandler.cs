@@ -5,7 +5,6 @@ using RcmAgentCommonLib.Storage.Contract;
 using RcmReprotectAgent.ChangeLogApplier.Enumerator.Constants;
 using RcmReprotectAgent.ChangeLogApplier.Enumerator.Contract;
 using LoggerInterface;
-using LoggerBase;
 using RcmAgentCommonLib.LoggerInterface;
 using System.Threading;
 

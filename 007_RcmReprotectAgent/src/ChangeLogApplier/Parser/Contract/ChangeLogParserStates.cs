@@ -47,6 +47,11 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Contract
 
         WaitingForData,
 
+        /// <summary>
+        /// No more data.
+        /// </summary>
+        NoMoreData,
+
     }
 
 

@@ -3,7 +3,7 @@ using RcmReprotectAgent.ChangeLogApplier.Parser.Contract;
 namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
 {
     using System.Runtime.InteropServices;
-    using LoggerInterface;
+    using global::LoggerInterface;
 
     /// <summary>
     /// Engine class to parse the bookamrk buffer to extract the streams
@@ -71,8 +71,8 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                 return false;
             }
 
-            this.logger.DebugAssert(this.streamIndex < (ulong)this.streamBuffer.Length, "Index out of bounds.");
-            this.logger.DebugAssert(
+            this.logger.DebugAssert(CallInfo.Site(), this.streamIndex < (ulong)this.streamBuffer.Length, "Index out of bounds.");
+            this.logger.DebugAssert(CallInfo.Site(),
                 this.streamState == TagStreamState.WaitingForHeader,
                 string.Format("Expected stream state : '{0}', ", TagStreamState.WaitingForHeader) +
                 string.Format("Actual state: '{0}'", this.streamState));
@@ -83,7 +83,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             // separately once flag bit 0 is known.
             if ((ulong)recordHeaderSize > this.RemainingBytes())
             {
-                this.logger.LogError(
+                this.logger.LogError(CallInfo.Site(),
                     string.Format("Bookmark stream record header at '{0}' exceeds ", this.streamIndex) +
                     string.Format("end of stream '{0}'.", this.streamBuffer.Length));
                 return false;
@@ -108,7 +108,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                 // header bytes in total; the 4-byte length field is then unused.
                 if (4 > this.RemainingBytes())
                 {
-                    this.logger.LogError(
+                    this.logger.LogError(CallInfo.Site(),
                         string.Format("Bookmark stream extended length at '{0}' exceeds ", this.streamIndex) +
                         string.Format("end of stream '{0}'.", this.streamBuffer.Length));
                     return false;
@@ -127,7 +127,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             // has 8 data bytes, and one with extended length 20 has 12.
             if (recordLength < headerSize)
             {
-                this.logger.LogError(
+                this.logger.LogError(CallInfo.Site(),
                     string.Format("Bookmark stream record length '{0}' is smaller than ", recordLength) +
                     string.Format("header size '{0}'.", headerSize));
                 // The length is reset so that the caller never sees a value that could underflow.
@@ -137,7 +137,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
 
             recordLength -= headerSize; // Only record data length should be asked to be advanced
 
-            this.logger.LogInfo(
+            this.logger.LogInfo(CallInfo.Site(),
                 string.Format("StreamRecordHeader Requested.Record length: '{0}, ", recordLength) +
                 string.Format("TagType: '{0}'.", svdHeader4Byte.StreamRecType));
             tagType = svdHeader4Byte.StreamRecType;
@@ -160,12 +160,12 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                 return false;
             }
 
-            this.logger.DebugAssert(
+            this.logger.DebugAssert(CallInfo.Site(),
                 this.streamState == TagStreamState.WaitingForData,
                 string.Format("Expected stream state : '{0}', ", TagStreamState.WaitingForData) +
                 string.Format("Actual state: '{0}'", this.streamState));
 
-            this.logger.LogInfo(
+            this.logger.LogInfo(CallInfo.Site(),
                 string.Format("StreamRecordData Requested. Record length: '{0}',", length) +
                 string.Format("StreamPostition: '{0}'", this.streamIndex));
 
@@ -173,7 +173,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             // fails here instead of throwing in Array.Copy.
             if (length > this.RemainingBytes())
             {
-                this.logger.LogError(
+                this.logger.LogError(CallInfo.Site(),
                     string.Format("Bookmark stream length '{0}' at '{1}' exceeds ", length, this.streamIndex) +
                     string.Format("end of stream '{0}'.", this.streamBuffer.Length));
                 return false;
@@ -210,7 +210,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
         /// <returns>Byte array</returns>
         private byte[] GetBytesFromStream(ulong length)
         {
-            this.logger.DebugAssert(
+            this.logger.DebugAssert(CallInfo.Site(),
                 this.streamIndex + length <= (ulong)this.streamBuffer.Length,
                 string.Format("Bookmark stream length '{0}' exceeds ", this.streamIndex + length) +
                 string.Format("end of stream '{0}'.", this.streamBuffer.Length));

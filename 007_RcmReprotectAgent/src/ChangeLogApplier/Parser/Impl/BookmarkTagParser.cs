@@ -4,7 +4,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
 {
     using System.Collections.Generic;
     using System.Text;
-    using LoggerInterface;
+    using global::LoggerInterface;
 
     /// <summary>
     /// Turns a tag buffer into bookmarks by alternating header and data reads on a
@@ -64,7 +64,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                 {
                     // A zero data length reaches this point only when a header's length equalled
                     // its own size; GetRecordData then returns an empty array.
-                    logger.DebugAssert(
+                    logger.DebugAssert(CallInfo.Site(),
                         recordLength != 0,
                         "Unexpected recordLength");
                     byte[] tagData;
@@ -84,7 +84,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                             appName = GetAppName(tagType, logger);
                             SvdBookmark bookMark = new SvdBookmark(tagType, formattedTagData, appName, formattedTagDataPrevious, isSystemLevelTag, tagLifeTime);
                             bookmarksList.Add(bookMark);
-                            logger.LogInfo(string.Format("Bookmark: '{0}'", bookMark));
+                            logger.LogInfo(CallInfo.Site(), string.Format("Bookmark: '{0}'", bookMark));
                         }
                         else if (tagType == (ushort)StreamRecordTags.StreamRecTypeLifetime)
                         {
@@ -95,11 +95,11 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                                 // BitConverter uses the machine's byte order, which is
                                 // little-endian on the platforms .NET Framework runs on.
                                 tagLifeTime = System.BitConverter.ToUInt64(tagData, 0);
-                                logger.LogInfo(string.Format("UserTagParsing. LIFETIME = '{0}", tagLifeTime));
+                                logger.LogInfo(CallInfo.Site(), string.Format("UserTagParsing. LIFETIME = '{0}", tagLifeTime));
                             }
                             else
                             {
-                                logger.LogError(
+                                logger.LogError(CallInfo.Site(),
                                     "UserTagParsing. LIFETIME data is too short." +
                                     string.Format("Length = {0}.", tagData.Length));
                             }
@@ -110,13 +110,13 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                             appName = GetAppName(tagType, logger);
                             SvdBookmark bookMark = new SvdBookmark(tagType, formattedTagData, appName, formattedTagDataPrevious, isSystemLevelTag, tagLifeTime);
                             bookmarksList.Add(bookMark);
-                            logger.LogInfo(string.Format("Bookmark: '{0}'", bookMark));
+                            logger.LogInfo(CallInfo.Site(), string.Format("Bookmark: '{0}'", bookMark));
                         }
                         else
                         {
                             // This branch is reached for one-byte records of ordinary tag types as
                             // well as empty ones.
-                            logger.LogError(
+                            logger.LogError(CallInfo.Site(),
                                 "UserTagParsing. TagData received is null." +
                                 string.Format("TagType = {0}.", tagType));
                         }
@@ -380,7 +380,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         break;
                     default:
                         string msg = string.Format("Forgot to add handler for '{0}'.", tagType);
-                        logger.LogError(msg);
+                        logger.LogError(CallInfo.Site(), msg);
                         // Throwing here aborts the whole Parse call, discarding any bookmarks
                         // gathered so far. Every new StreamRecordTags member needs its own case.
                         throw new System.NotImplementedException(msg);

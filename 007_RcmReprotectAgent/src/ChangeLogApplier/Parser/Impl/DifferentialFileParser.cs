@@ -5,7 +5,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
     using System.Runtime.InteropServices;
     using System.Text;
     using System.Threading;
-    using LoggerInterface;
+    using global::LoggerInterface;
     using RcmAgentCommonLib.ErrorHandling;
     using RcmReprotectAgent.ChangeLogApplier.Applier.Contract;
     using RcmReprotectAgent.ChangeLogApplier.Applier.Impl;
@@ -89,14 +89,14 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
         {
             IDifferentialFile diffFile = downloadedDifferentialFile.DifferentialFile;
             this.isDebugLoggingEnabled = parserSettings.DebugLoggingEnabled;
-            this.LoggerInstance.LogInfo($"Parsing '{diffFile.DifferentialFileName}'.");
+            this.LoggerInstance.LogInfo(CallInfo.Site(), $"Parsing '{diffFile.DifferentialFileName}'.");
 
             // Check for cancellation
             if (this.CancellationToken.IsCancellationRequested)
             {
                 string message = $"Received cancellation request." + $"Cancelling file '{diffFile.DifferentialFileName}' parsing.";
 
-                this.LoggerInstance.LogWarning(message);
+                this.LoggerInstance.LogWarning(CallInfo.Site(), message);
                 throw new OperationCanceledException(message);
             }
 
@@ -106,7 +106,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                 string message = $"Received setings changed notification." +
                                  $"Cancelling file '{diffFile.DifferentialFileName}' parsing.";
 
-                this.LoggerInstance.LogWarning(message);
+                this.LoggerInstance.LogWarning(CallInfo.Site(), message);
 
                 // Indicate cancellation to parent so that it can cancel the pipelie.
                 this.PipelineCancellationTokenSource.Cancel();
@@ -159,7 +159,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                             $"differential file.\nExpecting DRTL or DRTB tag. " +
                             $"Received '{payloadStartTag}'.";
 
-                        this.LoggerInstance.LogError(errorMsg);
+                        this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                         // No pint continuing further.
                         throw RcmAgentException.DifferentialFileParsingFailed(
@@ -174,7 +174,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         this.currentOffset += reader.Read(out svdPrefix);
                         string tag = svdPrefix.Tag.GetTag();
 
-                        this.LoggerInstance.LogDebug(this.isDebugLoggingEnabled, $"Processing '{tag}'.");
+                        this.LoggerInstance.LogDebug(this.isDebugLoggingEnabled, CallInfo.Site(), $"Processing '{tag}'.");
 
                         switch (tag)
                         {
@@ -261,7 +261,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                                 break;
                             default:
                                 string errorMsg = $"Forgot to add handler for '{tag}'.";
-                                this.LoggerInstance.LogError(errorMsg);
+                                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                                 throw new NotImplementedException(errorMsg);
                         }
                     }
@@ -273,7 +273,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                             $"Expected offset value: '{this.currentOffset}'\n" +
                             $"Actual offset: '{streamPos}'.";
 
-                        this.LoggerInstance.LogError(msg);
+                        this.LoggerInstance.LogError(CallInfo.Site(), msg);
 
                         throw RcmAgentException.
                             DifferentialFileParsingFailed(diffFile.DifferentialFileName, msg);
@@ -316,7 +316,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Internal parser error: {ex}\n" +
                     $"File name: '{downloadedDifferentialFile.DifferentialFile.DifferentialFileName}'";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                 this.PipelineCancellationTokenSource.Cancel();
 
                 // Throw as rcm customer exception ehich take dirty block metafile path
@@ -327,7 +327,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             }
 
             this.LoggerInstance.LogDebug(
-                this.isDebugLoggingEnabled,
+                this.isDebugLoggingEnabled, CallInfo.Site(),
                 $"File '{diffFile.DifferentialFileName}' metadata:\n" +
                 $"{parsedFile.ParsedDifferentialMetadata}");
 
@@ -367,7 +367,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                                   $"End Timestamp as per file contents " +
                                   $"'{metadata.TimeStampLastChange.TimeInHundNanoSecondsFromJan1601}'.";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -383,7 +383,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                                   $"End Sequence in file name: '{diffFile.EndTimeSequenceNumber}'\n" +
                                    $"End Sequence as per file contents " +
                                   $"'{metadata.TimeStampLastChange.SequenceNumber}'.";
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -415,7 +415,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                                   $"End Time: '{endTs}'\n" +
                                   $"End Time sequence: '{endSeq}'\n";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -433,7 +433,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                                   $"End Time: '{endTs}'\n" +
                                   $"End Time sequence: '{endSeq}'\n";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -450,7 +450,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         $"differential file.\nChange record contains change of zero length !!!\n" +
                         $"Change record: {changeRecord}";
 
-                    this.LoggerInstance.LogError(errorMsg);
+                    this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                     throw RcmAgentException.DifferentialFileParsingFailed(
                         diffFile.DifferentialFileName,
                         errorMsg);
@@ -485,7 +485,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         $"Change record No: {changeNumber} contains change of zero length !!!\n" +
                         $"Change record: {changeRecord}";
 
-                    this.LoggerInstance.LogError(errorMsg);
+                    this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                     throw RcmAgentException.DifferentialFileParsingFailed(
                         diffFile.DifferentialFileName,
                         errorMsg);
@@ -508,7 +508,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                             $"Sequence number delta: '{changeRecord.SequenceDelta}'\n" +
                             $"Previous sequence number: '{previousDeltaSeqNum}'.";
 
-                        this.LoggerInstance.LogError(errorMsg);
+                        this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                         throw RcmAgentException.DifferentialFileParsingFailed(
                             diffFile.DifferentialFileName,
                             errorMsg);
@@ -526,7 +526,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                             $"Time delta: '{changeRecord.TimeDelta}'\n" +
                             $"Previous time delta: '{previousDeltaTimeStamp}'.";
 
-                        this.LoggerInstance.LogError(errorMsg);
+                        this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                         throw RcmAgentException.DifferentialFileParsingFailed(
                             diffFile.DifferentialFileName,
                             errorMsg);
@@ -561,7 +561,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Change record: '{changeNumber}'\n" +
                     $"Last change record sequence ID: '{previousDeltaSeqNum}'\n";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                 throw RcmAgentException.DifferentialFileParsingFailed(
                     diffFile.DifferentialFileName,
                     errorMsg);
@@ -579,7 +579,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Change record: '{changeNumber}'\n" +
                     $"Last change record timestamp delta: '{previousDeltaTimeStamp}'\n";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                 throw RcmAgentException.DifferentialFileParsingFailed(
                     diffFile.DifferentialFileName,
                     errorMsg);
@@ -603,7 +603,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             metadata.Header = header.ToSvdHeaderV2();
 
             this.LoggerInstance.LogDebug(
-                this.isDebugLoggingEnabled,
+                this.isDebugLoggingEnabled, CallInfo.Site(),
                 $"Received header: '{header}'.");
         }
 
@@ -623,7 +623,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             metadata.Header = header;
 
             this.LoggerInstance.LogDebug(
-                this.isDebugLoggingEnabled,
+                this.isDebugLoggingEnabled, CallInfo.Site(),
                 $"Received header: '{header}'.");
         }
 
@@ -642,7 +642,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             this.currentOffset += reader.Read(out timeStamp);
 
             this.LoggerInstance.LogDebug(
-                this.isDebugLoggingEnabled,
+                this.isDebugLoggingEnabled, CallInfo.Site(),
                 $"Received timestamp: '{timeStamp}'.");
 
             // Adjust the timestamp as dirty block file uses UNIX EPOCH while rest
@@ -673,7 +673,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             this.currentOffset += reader.Read(out timeStamp);
 
             this.LoggerInstance.LogDebug(
-                this.isDebugLoggingEnabled,
+                this.isDebugLoggingEnabled, CallInfo.Site(),
                 $"Received timestamp '{timeStamp}'.");
 
             // Adjust the timestamp as dirty block file uses UNIX EPOCH while rest
@@ -703,7 +703,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             this.currentOffset += reader.Read(out timeStamp);
 
             this.LoggerInstance.LogDebug(
-                this.isDebugLoggingEnabled,
+                this.isDebugLoggingEnabled, CallInfo.Site(),
                 $"Received timestamp '{timeStamp}'.");
 
             // Adjust the timestamp as dirty block file uses UNIX EPOCH while rest
@@ -734,7 +734,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             this.currentOffset += reader.Read(out timeStamp);
 
             this.LoggerInstance.LogDebug(
-                this.isDebugLoggingEnabled,
+                this.isDebugLoggingEnabled, CallInfo.Site(),
                 $"Received timestamp '{timeStamp}'.");
 
             // Adjust the timestamp as dirty block file uses UNIX EPOCH while rest
@@ -766,7 +766,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             ulong startOffset = this.currentOffset;
 
             this.LoggerInstance.LogDebug(
-                this.isDebugLoggingEnabled,
+                this.isDebugLoggingEnabled, CallInfo.Site(),
                 $"Read Length of data changes: '{metadata.LengthOfDataChanges}'.");
 
             // Validate the data changes won't go beyond the file end.
@@ -781,7 +781,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Current offset: '{this.currentOffset}'\n" +
                     $"End offset: '{this.endOffset}'.";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -810,7 +810,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Error detected  After DRTD changes,expecting TSLC/TLV2 but got tag " +
                     $"{svdPrefix.Tag.GetTag()} in the file.";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -845,7 +845,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Bookmarks length: '{bytesToRead}'\n" +
                     $"Current offset: '{this.currentOffset}'\n" +
                     $"End offset: '{this.endOffset}'.";
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                 throw RcmAgentException.
                     DifferentialFileParsingFailed(diffFile.DifferentialFileName, errorMsg);
             }
@@ -861,7 +861,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"differential.\nInternal parser error while reading bookmarks." +
                     $"Expected bytes to read: '{bytesToRead}'\n" +
                     $"Actual offset: '{bytesRead}'.";
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
                 throw RcmAgentException.
                     DifferentialFileParsingFailed(diffFile.DifferentialFileName, errorMsg);
             }
@@ -906,7 +906,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Data length: '{dataInfo.Length}'\n" +
                     $"End offset: '{this.endOffset}'.";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -925,7 +925,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Data end offset: '{dataInfo.EndOffset}'\n" +
                     $"File end offset: '{this.endOffset}'.";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -950,7 +950,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Error detected at offset: '{dataInfo.StartOffset}'\n" +
                     $"Expecting 'DDV3' but got tag '{prefix.Tag.GetTag()}'.";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -959,7 +959,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             }
 
             this.LoggerInstance.LogDebug(
-                this.isDebugLoggingEnabled,
+                this.isDebugLoggingEnabled, CallInfo.Site(),
                 "Processing tag 'DDV3'.");
             this.ReadDrtdV3(diffFile, metadata, reader, prefix);
 
@@ -985,7 +985,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             for (int i = 0; i < svdPrefix.Count; i++)
             {
                 this.LoggerInstance.LogDebug(
-                    this.isDebugLoggingEnabled,
+                    this.isDebugLoggingEnabled, CallInfo.Site(),
                     $"Processing dirty block record '{i}'.");
 
                 SvdDirtyBlock dirtyBlock;
@@ -1002,7 +1002,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         $"Dirty block length '{dirtyBlock.Length}' " +
                         $"exceeds '{uint.MaxValue}'.\n";
 
-                    this.LoggerInstance.LogError(errorMsg);
+                    this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                     // No pint continuing further.
                     throw RcmAgentException.DifferentialFileParsingFailed(
@@ -1018,7 +1018,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         $"Dirty block length '{dirtyBlock.Length}' " +
                         $"exceeds end of file '{this.endOffset}'.\n";
 
-                    this.LoggerInstance.LogError(errorMsg);
+                    this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                     // No pint continuing further.
                     throw RcmAgentException.DifferentialFileParsingFailed(
@@ -1034,7 +1034,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                            this.currentOffset);
 
                     this.LoggerInstance.LogDebug(
-                        this.isDebugLoggingEnabled,
+                        this.isDebugLoggingEnabled, CallInfo.Site(),
                         $"Change record: '{changeRecord}'.");
 
                     metadata.ChangeRecords.Add(changeRecord);
@@ -1054,7 +1054,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         balanceLength -= (ulong)changeRecord.Length;
 
                         this.LoggerInstance.LogDebug(
-                            this.isDebugLoggingEnabled,
+                            this.isDebugLoggingEnabled, CallInfo.Site(),
                             $"Change record: '{changeRecord}'.");
 
                         metadata.ChangeRecords.Add(changeRecord);
@@ -1086,7 +1086,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             for (int i = 0; i < svdPrefix.Count; i++)
             {
                 this.LoggerInstance.LogDebug(
-                    this.isDebugLoggingEnabled,
+                    this.isDebugLoggingEnabled, CallInfo.Site(),
                     $"Processing dirty block record '{i}'.");
 
                 SvdDirtyBlockV2 dirtyBlockV2;
@@ -1101,7 +1101,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         $"Dirty block length '{dirtyBlockV2.Length}' " +
                         $"exceeds end of file '{this.endOffset}'.\n";
 
-                    this.LoggerInstance.LogError(errorMsg);
+                    this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                     // No pint continuing further.
                     throw RcmAgentException.DifferentialFileParsingFailed(
@@ -1119,7 +1119,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                            dirtyBlockV2.TimeDelta);
 
                     this.LoggerInstance.LogDebug(
-                        this.isDebugLoggingEnabled,
+                        this.isDebugLoggingEnabled, CallInfo.Site(),
                         $"Change record: '{changeRecord}'.");
 
                     metadata.ChangeRecords.Add(changeRecord);
@@ -1141,7 +1141,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         balanceLength -= (ulong)changeRecord.Length;
 
                         this.LoggerInstance.LogDebug(
-                            this.isDebugLoggingEnabled,
+                            this.isDebugLoggingEnabled, CallInfo.Site(),
                             $"Change record: '{changeRecord}'.");
 
                         metadata.ChangeRecords.Add(changeRecord);
@@ -1183,7 +1183,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             for (int i = 0; i < svdPrefix.Count; i++)
             {
                 this.LoggerInstance.LogDebug(
-                    this.isDebugLoggingEnabled,
+                    this.isDebugLoggingEnabled, CallInfo.Site(),
                     $"Processing dirty block record '{i}'.");
 
                 SvdDirtyBlockV2 dirtyBlockV2;
@@ -1201,7 +1201,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                            dirtyBlockV2.TimeDelta);
 
                     this.LoggerInstance.LogDebug(
-                        this.isDebugLoggingEnabled,
+                        this.isDebugLoggingEnabled, CallInfo.Site(),
                         $"Change record: '{changeRecord}'.");
 
                     metadata.ChangeRecords.Add(changeRecord);
@@ -1228,7 +1228,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                         balanceLength -= (ulong)changeRecord.Length;
 
                         this.LoggerInstance.LogDebug(
-                            this.isDebugLoggingEnabled,
+                            this.isDebugLoggingEnabled, CallInfo.Site(),
                             $"Change record: '{changeRecord}'.");
 
                         metadata.ChangeRecords.Add(changeRecord);
@@ -1249,7 +1249,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Dirty block lengths '{totalDataLengthInFile}' " +
                     $"exceeds end of file '{this.endOffset}'.\n";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.DifferentialFileParsingFailed(
@@ -1268,7 +1268,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
                     $"Expected offset: '{offsetOfTotalDrtdBlockInSparseFile}'\n" +
                     $"Actual offset: '{readerPos}'.";
 
-                this.LoggerInstance.LogError(errorMsg);
+                this.LoggerInstance.LogError(CallInfo.Site(), errorMsg);
 
                 // No pint continuing further.
                 throw RcmAgentException.
