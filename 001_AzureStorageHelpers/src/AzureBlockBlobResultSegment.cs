@@ -12,6 +12,16 @@ namespace AzureStorageHelpers
     public class AzureBlockBlobResultSegment
     {
         /// <summary>
+        /// Keeps the block blobs of the segment; other items are dropped.
+        /// </summary>
+        /// <param name="resultSegment">A BlobResultSegment instance.</param>
+        public AzureBlockBlobResultSegment(BlobResultSegment resultSegment)
+        {
+            ContinuationToken = resultSegment.ContinuationToken;
+            BlobList = resultSegment.Results.OfType<CloudBlockBlob>().Select(b => new AzureCloudBlob(b)).ToList();
+        }
+
+        /// <summary>
         /// Array of AzureCloudBlob items representing the blobs.
         /// </summary>
         public List<AzureCloudBlob> BlobList { get; }

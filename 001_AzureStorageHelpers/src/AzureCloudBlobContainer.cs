@@ -146,6 +146,25 @@ namespace AzureStorageHelpers
         }
 
         /// <summary>
+        /// Lists all the page blobs, reading segment after segment.
+        /// </summary>
+        public List<AzureCloudPageBlob> ListPageBlobs(BlobListingDetails blobListingDetails = BlobListingDetails.Snapshots,
+            string blobPrefixName = null, AzureStorageOperationContext azOpContext = null)
+        {
+            var blobs = new List<AzureCloudPageBlob>();
+            BlobContinuationToken token = null;
+            do
+            {
+                var segment = ListPageBlobsSegmented(5000, blobListingDetails, token, blobPrefixName, azOpContext);
+                blobs.AddRange(segment.BlobList);
+                token = segment.ContinuationToken;
+            }
+            while (token != null);
+
+            return blobs;
+        }
+
+        /// <summary>
         /// Lists all the blobs
         /// </summary>
         /// <param name="maxResultsCount">Maximum number of blobs to fetch per iteration. Max value is 5000.</param>

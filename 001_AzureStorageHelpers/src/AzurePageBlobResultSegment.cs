@@ -7,6 +7,21 @@ namespace AzureStorageHelpers {
     /// </summary>
     public class AzurePageBlobResultSegment {
         /// <summary>
+        /// Keeps the page blobs of the segment; other items are dropped.
+        /// </summary>
+        /// <param name="resultSegment">A BlobResultSegment instance.</param>
+        public AzurePageBlobResultSegment(BlobResultSegment resultSegment) {
+            ContinuationToken = resultSegment.ContinuationToken;
+            BlobList = new List<AzureCloudPageBlob>();
+            foreach (var item in resultSegment.Results) {
+                var pageBlob = item as CloudPageBlob;
+                if (pageBlob != null) {
+                    BlobList.Add(new AzureCloudPageBlob(pageBlob));
+                }
+            }
+        }
+
+        /// <summary>
         /// Gets the list of blobs.
         /// </summary>
         /// <value>The list of blobs.</value>

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using AzureStorageHelperLibrary;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Blob;
@@ -298,7 +298,7 @@ namespace AzureStorageHelpers
                 Enum.TryParse(copyStatus.ToString(), true, out copyBlobStatus);
                 // Unknown is turned into Success, so this method reports only Pending, Success,
                 // Failed, Aborted or any other name both enums share.
-                if (copyBlobStatus == CopyBlobStatus.Unknown)
+                if (copyBlobStatus == CopyBlobStatus.Invalid)
                 {
                     copyBlobStatus = CopyBlobStatus.Success;
                 }

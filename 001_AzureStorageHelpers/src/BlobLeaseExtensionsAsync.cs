@@ -1,10 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Threading.Tasks;
-using AzureStorageHelperLibrary;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
-using static AzureStorageHelperLibrary.Trace;
 using System.Collections.Generic;
 using System;
 namespace AzureStorageHelpers
@@ -223,8 +222,8 @@ namespace AzureStorageHelpers
 
             // Negative values are only asserted in debug builds; in release builds a negative
             // retry count still runs one attempt.
-            DebugAssert(LoggerInterface.CallInfo.Site(), numRetries >= 0, "Please pass a sane value.");
-            DebugAssert(LoggerInterface.CallInfo.Site(), retryInterval >= 0, "Please pass a sane value.");
+            AzureStorageHelperLibrary.Trace.DebugAssert(LoggerInterface.CallInfo.Site(), numRetries >= 0, "Please pass a sane value.");
+            AzureStorageHelperLibrary.Trace.DebugAssert(LoggerInterface.CallInfo.Site(), retryInterval >= 0, "Please pass a sane value.");
 
             do
             {
@@ -257,7 +256,7 @@ namespace AzureStorageHelpers
                     }
                     else
                     {
-                        LogInfo(LoggerInterface.CallInfo.Site(), "Hit StorageException. Retrying operation after waiting for {0} seconds. Message: {1}. ErrorCode: {2}. HttpStatusCode: {3}.", retryInterval / 1000, se.Message, se.GetErrorCode(), statusCode);
+                        AzureStorageHelperLibrary.Trace.LogInfo(LoggerInterface.CallInfo.Site(), "Hit StorageException. Retrying operation after waiting for {0} seconds. Message: {1}. ErrorCode: {2}. HttpStatusCode: {3}.", retryInterval / 1000, se.Message, se.GetErrorCode(), statusCode);
                         await Task.Delay(retryInterval);
                     }
                 }

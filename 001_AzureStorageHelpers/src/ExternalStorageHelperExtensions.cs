@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
-using AzureStorageHelperLibrary;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 using Microsoft.ServiceBus.Messaging;
 using Microsoft.WindowsAzure.Storage;
 using static AzureStorageHelpers.TableHelper;

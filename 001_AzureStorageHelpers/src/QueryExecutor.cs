@@ -5,7 +5,8 @@ namespace AzureStorageHelpers
     using System.Linq;
     using System.Linq.Expressions;
     using System.Threading.Tasks;
-    using AzureStorageHelperLibrary;
+    using LoggerInterface;
+    using static AzureStorageHelperLibrary;
 
     using global::Microsoft.WindowsAzure.Storage.Table;
     using global::Microsoft.WindowsAzure.Storage.Table.Queryable;
@@ -91,7 +92,7 @@ namespace AzureStorageHelpers
                     }
                     catch (Exception e)
                     {
-                        AzureStorageHelperLibrary.Trace.LogException(e, 
+                        AzureStorageHelperLibrary.Trace.LogException(CallInfo.Site(), e, 
                             "Exception trying to mark entity as cleaned up. {0}:{1}:{2}:{3}",
                             this.tableNameResolver(typeof(TEntity)),
                             typeof(TEntity).Name,
@@ -254,7 +255,7 @@ namespace AzureStorageHelpers
         {
             // Only one resolver may be set. The message formats the new resolver, so a null
             // argument would fail here.
-            Trace.DebugAssert(this.resolver == null, "resolver already specified as: {0}. Can only do it once.", resolver.ToString());
+            Trace.DebugAssert(CallInfo.Site(), this.resolver == null, "resolver already specified as: {0}. Can only do it once.", resolver.ToString());
 
             this.resolver = resolver;
 
@@ -273,7 +274,7 @@ namespace AzureStorageHelpers
         {
             // A resolver cannot be combined with a projection. The same context is handed to
             // QuerySelectExecutor so every run of the projection shares it.
-            Trace.DebugAssert(this.resolver == null, "Cannot specify ResolveAs when doing anonymous/type projection. Makes no sense.");
+            Trace.DebugAssert(CallInfo.Site(), this.resolver == null, "Cannot specify ResolveAs when doing anonymous/type projection. Makes no sense.");
 
             // All query execution (with Select()) will happen on the same context
             var context = this.tableHelper.GetNewTableStorageContext();
@@ -286,11 +287,11 @@ namespace AzureStorageHelpers
         public QueryExecutor<TEntity> Where(BaseSearchByPrimaryKey<TEntity> primaryKeyFilter)
         {
             // Only one primary key filter is allowed, and never together with a row key lookup.
-            Trace.DebugAssert(
+            Trace.DebugAssert(CallInfo.Site(),
                 !this.primaryKeyBasedFilterApplied,
                 "[PrimaryKey] based filter is being applied twice. Makes no sense. Fix it by only applying it once.");
 
-            Trace.DebugAssert(
+            Trace.DebugAssert(CallInfo.Site(),
                 !this.rowKeyLookupFilterApplied,
                 "[PrimaryKey] based filter is being applied when an exact row key filter has already been applied. Makes no sense. Fix it by only applying one type of filter.");
 
@@ -300,11 +301,11 @@ namespace AzureStorageHelpers
 
         public QueryExecutor<TEntity> Where(BaseFetchAfterPrimaryKey<TEntity> primaryKeyFilter)
         {
-            Trace.DebugAssert(
+            Trace.DebugAssert(CallInfo.Site(),
                 !this.primaryKeyBasedFilterApplied,
                 "[PrimaryKey] based filter is being applied twice. Makes no sense. Fix it by only applying it once.");
 
-            Trace.DebugAssert(
+            Trace.DebugAssert(CallInfo.Site(),
                 !this.rowKeyLookupFilterApplied,
                 "[PrimaryKey] based filter is being applied when an exact row key filter has already been applied. Makes no sense. Fix it by only applying one type of filter.");
 
@@ -315,7 +316,7 @@ namespace AzureStorageHelpers
         // Add another filter to the query
         public QueryExecutor<TEntity> Where(Expression<Func<TEntity, bool>> whereClause)
         {
-            Trace.DebugAssert(
+            Trace.DebugAssert(CallInfo.Site(),
                 !this.rowKeyLookupFilterApplied,
                 "A filter is being applied when an exact row key filter has already been applied. Makes no sense. Fix it by only applying one type of filter.");
 
@@ -344,7 +345,7 @@ namespace AzureStorageHelpers
         public QueryExecutor<TEntity> Lookup(BaseTableServiceEntity lookupEntity)
         {
             // A lookup must be the only filter, since it matches one exact RowKey.
-            Trace.DebugAssert(this.whereClause == null, "A lookup entity based Where() filter can only be applied by itself. The intent is to look up via an exact RowKey match so no other Where() clause along with it makes sense.");
+            Trace.DebugAssert(CallInfo.Site(), this.whereClause == null, "A lookup entity based Where() filter can only be applied by itself. The intent is to look up via an exact RowKey match so no other Where() clause along with it makes sense.");
             // The RowKey lookup is written inline in the lambda rather than held in a local; the
             // existing note says the SDK errors out otherwise. This sets rowKeyLookupFilterApplied
             // after Where(), because Where() asserts that flag is still false.
@@ -434,7 +435,7 @@ namespace AzureStorageHelpers
         {
             // Properties of type LargeString cannot be projected, because their content is filled
             // in by the read event handler, which does not run for projections.
-            Trace.DebugAssert(
+            Trace.DebugAssert(CallInfo.Site(),
                 !typeof(TResult).GetProperties().Any(p => p.PropertyType == typeof(LargeString)),
                 "Projection of a '{0}' type property from '{1}' is not supported. For anonymous projections the read event handler does not get invoked so its not possible fetch the property from Azure Blob Storage. Fetch the full entity instead.",
                 typeof(LargeString).Name,

@@ -8,28 +8,14 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using AzureStorageHelperLibrary;
+using LoggerInterface;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Table;
 using static AzureStorageHelpers.TableHelper;
-using Trace = AzureStorageHelperLibrary.Trace;
 
 namespace AzureStorageHelpers
 {
-    /// <summary>
-    /// Indicates the algorithm used for hashing.
-    /// </summary>
-    public enum HashingAlgorithm
-    {
-        /// <summary>
-        /// No hashing: the property value is used as is.
-        /// </summary>
-        None,
-        SHA1,
-        SHA256,
-    }
-
     /// <summary>
     /// This class serves as the response from containers within Azure storage service.
     /// </summary>
@@ -108,7 +94,7 @@ namespace AzureStorageHelpers
                 if (!string.IsNullOrWhiteSpace(errorCode) && !Enum.TryParse(errorCode, out errorCodeEnum))
                 {
                     // We are hitting a storage service error for which we don't have definition in our StorageServiceErrorCode enum, add missing enum value
-                    Trace.LogWarning("Unmapped storage service error code {0} found. Please update StorageServiceErrorCode enum with this value.", errorCode);
+                    AzureStorageHelperLibrary.Trace.LogWarning(CallInfo.Site(), "Unmapped storage service error code {0} found. Please update StorageServiceErrorCode enum with this value.", errorCode);
                     errorCodeEnum = StorageServiceErrorCode.NotMappedAddEnumValue;
                 }
             }
@@ -177,10 +163,10 @@ namespace AzureStorageHelpers
         public static OperationContext GetOperationContext()
         {
             OperationContext operationContext = new OperationContext();
-            string clientRequestId = Trace.GetClientRequestId();
+            string clientRequestId = AzureStorageHelperLibrary.Trace.GetClientRequestId();
             if (!string.IsNullOrWhiteSpace(clientRequestId))
             {
-                string activityId = Trace.GetCurrentActivityId().ToString();
+                string activityId = AzureStorageHelperLibrary.Trace.GetCurrentActivityId().ToString();
                 // Combines the client id and the current activity id, for example "abc/<activity
                 // guid>", so each call is distinguishable under the same client id.
                 operationContext.ClientRequestID = $"{clientRequestId}/{activityId}";
@@ -221,7 +207,7 @@ namespace AzureStorageHelpers
                 object propValue = propInfo.GetValue(obj, null);
                 if (propValue == null)
                 {
-                    Trace.LogError("Null value specified for [PrimaryKey] property '{0}' in entity '{1}'. Properties that form the [PrimaryKey] cannot have a null value.", propInfo.Name, obj.ToString());
+                    AzureStorageHelperLibrary.Trace.LogError(CallInfo.Site(), "Null value specified for [PrimaryKey] property '{0}' in entity '{1}'. Properties that form the [PrimaryKey] cannot have a null value.", propInfo.Name, obj.ToString());
                     if (Debugger.IsAttached)
                     {
                         Debugger.Break();
@@ -234,7 +220,7 @@ namespace AzureStorageHelpers
 
                 if (string.IsNullOrWhiteSpace(propValueString))
                 {
-                    Trace.LogError("Null value specified for [PrimaryKey] property '{0}' in entity '{1}'. Properties that form the [PrimaryKey] cannot have a null value.", propInfo.Name, obj.ToString());
+                    AzureStorageHelperLibrary.Trace.LogError(CallInfo.Site(), "Null value specified for [PrimaryKey] property '{0}' in entity '{1}'. Properties that form the [PrimaryKey] cannot have a null value.", propInfo.Name, obj.ToString());
                     if (Debugger.IsAttached)
                     {
                         Debugger.Break();
@@ -258,7 +244,7 @@ namespace AzureStorageHelpers
                             hs = new SHA256CryptoServiceProvider();
                             break;
                         default:
-                            Trace.LogError("Unknown algorithm '{0}' used for hashing '{1}' propertyin entity '{2}'.", hashingAlgorithm.ToString(), propInfo.Name, obj.ToString());
+                            AzureStorageHelperLibrary.Trace.LogError(CallInfo.Site(), "Unknown algorithm '{0}' used for hashing '{1}' propertyin entity '{2}'.", hashingAlgorithm.ToString(), propInfo.Name, obj.ToString());
                             if (Debugger.IsAttached)
                             {
                                 Debugger.Break();
@@ -315,7 +301,7 @@ namespace AzureStorageHelpers
 
             // An entity type with no [PrimaryKey] properties trips this assert instead of
             // producing a key that is only the prefix.
-            Trace.Assert(propertyValues.Count > 0, "No valid [PrimaryKey] data found for object: {0}", obj.ToString());
+            AzureStorageHelperLibrary.Trace.Assert(CallInfo.Site(), propertyValues.Count > 0, "No valid [PrimaryKey] data found for object: {0}", obj.ToString());
 
             // Merge all property value strings to form a unique key which having zero collision probability unless there
             // are property values that will form key
@@ -387,7 +373,7 @@ namespace AzureStorageHelpers
             OperationContext opContext = (OperationContext)sender;
             // LastResult is the request that just failed. RequestResults.Count includes every
             // attempt so far.
-            Trace.LogWarning("Hit retryable exception in Azure storage request with client request Id: {0}. Current retry count: {1}. Exception: {2}. Stack trace {3}.",
+            AzureStorageHelperLibrary.Trace.LogWarning(CallInfo.Site(), "Hit retryable exception in Azure storage request with client request Id: {0}. Current retry count: {1}. Exception: {2}. Stack trace {3}.",
                              opContext.ClientRequestID, opContext.RequestResults.Count, opContext.LastResult.Exception, Environment.StackTrace);
         }
         #endregion

@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using LoggerInterface;
 using Microsoft.WindowsAzure.Storage.Table;
-using static AzureStorageHelperLibrary.Trace;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 
 namespace AzureStorageHelpers
 {
@@ -42,32 +42,32 @@ namespace AzureStorageHelpers
 
             // Updated entities must carry UpdaterEntityAttribute. This is checked only through
             // DebugAssert.
-            DebugAssert(CallInfo.Site(), entityToUpdate.TrueForAll(e => e.GetType().IsDefined(typeof(UpdaterEntityAttribute))),
+            Trace.DebugAssert(CallInfo.Site(), entityToUpdate.TrueForAll(e => e.GetType().IsDefined(typeof(UpdaterEntityAttribute))),
                 "All entities to update must be have {0} attribute set. Please don't get lazy and go define an updater entity.",
                 typeof(UpdaterEntityAttribute).ToString());
 
             // The table and partition checks below run after the keys are assigned, so new
             // entities are compared by their tenant partition. TrueForAll returns true on an empty
             // list, so First() is not reached for an empty list.
-            DebugAssert(CallInfo.Site(), entityToUpdate.TrueForAll(e => tableNameResolver(entityToUpdate.First()) == tableNameResolver(e) && entityToUpdate.First().PartitionKey == e.PartitionKey),
+            Trace.DebugAssert(CallInfo.Site(), entityToUpdate.TrueForAll(e => tableNameResolver(entityToUpdate.First()) == tableNameResolver(e) && entityToUpdate.First().PartitionKey == e.PartitionKey),
                 "All entities to update must reside in the same table and partition.");
 
-            DebugAssert(CallInfo.Site(), entityToInsertOrMerge.TrueForAll(e => tableNameResolver(entityToInsertOrMerge.First()) == tableNameResolver(e) && entityToInsertOrMerge.First().PartitionKey == e.PartitionKey),
+            Trace.DebugAssert(CallInfo.Site(), entityToInsertOrMerge.TrueForAll(e => tableNameResolver(entityToInsertOrMerge.First()) == tableNameResolver(e) && entityToInsertOrMerge.First().PartitionKey == e.PartitionKey),
                 "All entities to insert or merge must reside in the same table and partition.");
 
-            DebugAssert(CallInfo.Site(), addnlEntitiesToInsert.TrueForAll(e => tableNameResolver(addnlEntitiesToInsert.First()) == tableNameResolver(e) && addnlEntitiesToInsert.First().PartitionKey == e.PartitionKey),
+            Trace.DebugAssert(CallInfo.Site(), addnlEntitiesToInsert.TrueForAll(e => tableNameResolver(addnlEntitiesToInsert.First()) == tableNameResolver(e) && addnlEntitiesToInsert.First().PartitionKey == e.PartitionKey),
                 "All entities to insert must reside in the same table and partition.");
 
             if (entityToUpdate.Count > 0 && entityToInsertOrMerge.Count > 0)
             {
-                DebugAssert(CallInfo.Site(), tableNameResolver(entityToUpdate.First()) == tableNameResolver(entityToInsertOrMerge.First()) &&
+                Trace.DebugAssert(CallInfo.Site(), tableNameResolver(entityToUpdate.First()) == tableNameResolver(entityToInsertOrMerge.First()) &&
                             entityToUpdate.First().PartitionKey == entityToInsertOrMerge.First().PartitionKey,
                             "Entities to update/insert/merge must reside in the same table and partition.");
             }
 
             if (addnlEntitiesToInsert.Count > 0)
             {
-                DebugAssert(CallInfo.Site(), tableNameResolver(addnlEntitiesToInsert.First()) == tableNameResolver(entityToInsertOrMerge.First()) &&
+                Trace.DebugAssert(CallInfo.Site(), tableNameResolver(addnlEntitiesToInsert.First()) == tableNameResolver(entityToInsertOrMerge.First()) &&
                             addnlEntitiesToInsert.First().PartitionKey == entityToInsertOrMerge.First().PartitionKey,
                             "Entities to update/insert/merge  must reside in the same table and partition.");
             }
@@ -117,32 +117,32 @@ namespace AzureStorageHelpers
 
             // Updated entities must carry UpdaterEntityAttribute. This is checked only through
             // DebugAssert.
-            DebugAssert(CallInfo.Site(), entityToUpdate.TrueForAll(e => e.GetType().IsDefined(typeof(UpdaterEntityAttribute))),
+            Trace.DebugAssert(CallInfo.Site(), entityToUpdate.TrueForAll(e => e.GetType().IsDefined(typeof(UpdaterEntityAttribute))),
                 "All entities to update must be have {0} attribute set. Please don't get lazy and go define an updater entity.",
                 typeof(UpdaterEntityAttribute).ToString());
 
             // The table and partition checks below run after the keys are assigned, so new
             // entities are compared by their tenant partition. TrueForAll returns true on an empty
             // list, so First() is not reached for an empty list.
-            DebugAssert(CallInfo.Site(), entityToUpdate.TrueForAll(e => tableNameResolver(entityToUpdate.First()) == tableNameResolver(e) && entityToUpdate.First().PartitionKey == e.PartitionKey),
+            Trace.DebugAssert(CallInfo.Site(), entityToUpdate.TrueForAll(e => tableNameResolver(entityToUpdate.First()) == tableNameResolver(e) && entityToUpdate.First().PartitionKey == e.PartitionKey),
                 "All entities to update must reside in the same table and partition.");
 
-            DebugAssert(CallInfo.Site(), entityToInsert.TrueForAll(e => tableNameResolver(entityToInsert.First()) == tableNameResolver(e) && entityToInsert.First().PartitionKey == e.PartitionKey),
+            Trace.DebugAssert(CallInfo.Site(), entityToInsert.TrueForAll(e => tableNameResolver(entityToInsert.First()) == tableNameResolver(e) && entityToInsert.First().PartitionKey == e.PartitionKey),
                 "All entities to insert must reside in the same table and partition.");
 
-            DebugAssert(CallInfo.Site(), addnlEntitiesToInsert.TrueForAll(e => tableNameResolver(addnlEntitiesToInsert.First()) == tableNameResolver(e) && addnlEntitiesToInsert.First().PartitionKey == e.PartitionKey),
+            Trace.DebugAssert(CallInfo.Site(), addnlEntitiesToInsert.TrueForAll(e => tableNameResolver(addnlEntitiesToInsert.First()) == tableNameResolver(e) && addnlEntitiesToInsert.First().PartitionKey == e.PartitionKey),
                 "All entities to insert must reside in the same table and partition.");
 
             if (entityToUpdate.Count > 0 && entityToInsert.Count > 0)
             {
-                DebugAssert(CallInfo.Site(), tableNameResolver(entityToUpdate.First()) == tableNameResolver(entityToInsert.First()) &&
+                Trace.DebugAssert(CallInfo.Site(), tableNameResolver(entityToUpdate.First()) == tableNameResolver(entityToInsert.First()) &&
                             entityToUpdate.First().PartitionKey == entityToInsert.First().PartitionKey,
                             "Entities to update/insert must reside in the same table and partition.");
             }
 
             if (addnlEntitiesToInsert.Count > 0)
             {
-                DebugAssert(CallInfo.Site(), tableNameResolver(addnlEntitiesToInsert.First()) == tableNameResolver(entityToInsert.First()) &&
+                Trace.DebugAssert(CallInfo.Site(), tableNameResolver(addnlEntitiesToInsert.First()) == tableNameResolver(entityToInsert.First()) &&
                             addnlEntitiesToInsert.First().PartitionKey == entityToInsert.First().PartitionKey,
                             "Entities to update/insert must reside in the same table and partition.");
             }

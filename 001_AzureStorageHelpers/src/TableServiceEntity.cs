@@ -98,7 +98,7 @@ namespace AzureStorageHelpers
                             }
                             catch (Exception e)
                             {
-                                AzureStorageHelperLibrary.Trace.LogError("Exception trying to download for blob {0} from container: {1}. Message: {2}.", largeString.BlobName, container.Name, e.Message);
+                                AzureStorageHelperLibrary.Trace.LogError(CallInfo.Site(), "Exception trying to download for blob {0} from container: {1}. Message: {2}.", largeString.BlobName, container.Name, e.Message);
                                 // A failed download fails the whole read instead of returning an
                                 // entity with missing content.
                                 throw new AzureStorageLargeStringException(this, e);
@@ -139,7 +139,7 @@ namespace AzureStorageHelpers
                     // room for it.
                     if (blobHelper.IsLoopback && largeString.BlobName.Length > BlobStorageConstants.MaxBlobNameLengthEmulator)
                     {
-                        AzureStorageHelperLibrary.Trace.DebugAssert(entityKind.Length + 1 < (BlobStorageConstants.MaxBlobNameLengthEmulator - 5), "directoryName {0} exceeds blob name length ({1}) in emulator.", entityKind, BlobStorageConstants.MaxBlobNameLengthEmulator);
+                        AzureStorageHelperLibrary.Trace.DebugAssert(CallInfo.Site(), entityKind.Length + 1 < (BlobStorageConstants.MaxBlobNameLengthEmulator - 5), "directoryName {0} exceeds blob name length ({1}) in emulator.", entityKind, BlobStorageConstants.MaxBlobNameLengthEmulator);
                         largeString.BlobName = largeString.BlobName.Substring(0, BlobStorageConstants.MaxBlobNameLengthEmulator);
                     }
 
@@ -189,7 +189,7 @@ namespace AzureStorageHelpers
                             // newer blob from a concurrent write survives.
                             if (blobReference.Properties.LastModified < lastModify && blobReference.DeleteIfExists())
                             {
-                                AzureStorageHelperLibrary.Trace.LogInfo("Older blob '{0}' from container '{1}' was deleted. Corresponding reference blob was '{2}'.",
+                                AzureStorageHelperLibrary.Trace.LogInfo(CallInfo.Site(), "Older blob '{0}' from container '{1}' was deleted. Corresponding reference blob was '{2}'.",
                                     blobReference.Name,
                                     PartitionKey,
                                     currentReference.Name);
@@ -197,14 +197,14 @@ namespace AzureStorageHelpers
                         }
                         catch (Exception e)
                         {
-                            AzureStorageHelperLibrary.Trace.LogException(e, "Exception trying to delete orphaned blob for blob {0}, container: {1}.", largeString.BlobName, container.Name);
+                            AzureStorageHelperLibrary.Trace.LogException(CallInfo.Site(), e, "Exception trying to delete orphaned blob for blob {0}, container: {1}.", largeString.BlobName, container.Name);
                         }
                     }
                 }
             }
             catch (Exception exception)
             {
-                AzureStorageHelperLibrary.Trace.LogException(exception, "Exception trying to delete orphaned blobs for blob {0}, container: {1}.", largeString.BlobName, container.Name);
+                AzureStorageHelperLibrary.Trace.LogException(CallInfo.Site(), exception, "Exception trying to delete orphaned blobs for blob {0}, container: {1}.", largeString.BlobName, container.Name);
             }
         }
 
