@@ -8,7 +8,7 @@ namespace AzureStorageHelpers
     using LoggerInterface;
     using Microsoft.ServiceBus.Messaging;
     using Polly;
-    using static AzureStorageHelperLibrary.ServiceBusUtilities;
+    using static ServiceBusUtilities;
 
     /// <summary>
     /// A wrapper around the ServiceBus <see cref="QueueClient"/>
@@ -137,7 +137,7 @@ namespace AzureStorageHelpers
                                 this.QueueClient.Send(msg.Message);
                             }
                         },
-                        operationContext: CallInfo.Site().MethodName);
+                        operationName: CallInfo.Site().MethodName);
                 },
                 new Context("Send"),
                 cancellationToken);
@@ -241,7 +241,7 @@ namespace AzureStorageHelpers
                                 await this.QueueClient.SendAsync(msg.Message);
                             }
                         },
-                        operationContext: CallInfo.Site().MethodName);
+                        operationName: CallInfo.Site().MethodName);
                 },
                 new Context("SendAsync"),
                 cancellationToken);

@@ -4,7 +4,7 @@ namespace AzureStorageHelpers
     using LoggerInterface;
     using Microsoft.ServiceBus.Messaging;
     using Polly;
-    using static AzureStorageHelperLibrary.ServiceBusUtilities;
+    using static ServiceBusUtilities;
 
     /// <summary>
     /// A wrapper around the ServiceBus <see cref="SubscriptionClient"/>

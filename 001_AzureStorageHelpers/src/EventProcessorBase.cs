@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using AzureStorageHelperLibrary;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 using LoggerInterface;
 using Microsoft.ServiceBus.Messaging;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
-using AzureStorageHelperLibrary;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 using LoggerInterface;
 
 namespace AzureStorageHelpers

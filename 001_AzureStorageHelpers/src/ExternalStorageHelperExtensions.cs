@@ -154,7 +154,7 @@ namespace AzureStorageHelpers
         /// Returns null if e is null or nothing matches. Only the InnerException chain is followed;
         /// the inner exceptions of an AggregateException are not searched beyond its first.
         /// </summary>
-        internal static T FindFirstExceptionOfType<T>(Exception e)
+        internal static T FindFirstExceptionOfType<T>(this Exception e)
             where T : Exception
         {
             if (e == null)

@@ -1,4 +1,4 @@
-using AzureStorageHelperLibrary;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 using LoggerInterface;
 using Polly;
 using System;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using LoggerInterface;
 using Microsoft.ServiceBus;
 using Microsoft.ServiceBus.Messaging;
-using AzureStorageHelperLibrary = AzureStorageHelpers.Library;
 
 namespace AzureStorageHelpers
 {
@@ -649,7 +648,7 @@ namespace AzureStorageHelpers
                     return Microsoft.ServiceBus.SharedAccessSignatureTokenProvider.GetSharedAccessSignature(policy.KeyName, policy.PrimaryKey, string.Format(@"https://{0}/{1}", namespaceMgr.Address.Host.ToString().Trim('/'), queueName), expiryTimeout);
                 }
 
-                AzureStorageHelperLibrary.Trace.LogError("Policy '{0}' not found for queue '{1}'.", policyName, queueName);
+                AzureStorageHelperLibrary.Trace.LogError(CallInfo.Site(), "Policy '{0}' not found for queue '{1}'.", policyName, queueName);
                 // A missing policy is logged and returns null rather than throwing, so callers
                 // must check for null.
                 return null;
@@ -741,7 +740,7 @@ namespace AzureStorageHelpers
                 // Create EventHub
                 if (!namespaceMgr.EventHubExists(eventHubDescription.Path))
                 {
-                    AzureStorageHelperLibrary.Trace.LogInfo($"Creating event hub '{eventHubDescription.Path}' in namespace " + $"'{namespaceMgr.Address}'.");
+                    AzureStorageHelperLibrary.Trace.LogInfo(CallInfo.Site(), $"Creating event hub '{eventHubDescription.Path}' in namespace " + $"'{namespaceMgr.Address}'.");
                     namespaceMgr.CreateEventHubIfNotExists(eventHubDescription);
                     wasCreated = true;
                 }
@@ -770,7 +769,7 @@ namespace AzureStorageHelpers
                 // Create or Update EventHub
                 if (!CreateEventHubIfNotExists(eventHubDescription))
                 {
-                    AzureStorageHelperLibrary.Trace.LogInfo($"Updating event hub '{eventHubDescription.Path}' in namespace " + $"'{namespaceMgr.Address}'.");
+                    AzureStorageHelperLibrary.Trace.LogInfo(CallInfo.Site(), $"Updating event hub '{eventHubDescription.Path}' in namespace " + $"'{namespaceMgr.Address}'.");
                     namespaceMgr.UpdateEventHub(eventHubDescription);
                 }
             }
@@ -799,7 +798,7 @@ namespace AzureStorageHelpers
             catch (MessagingEntityNotFoundException)
             {
                 // Event hub was not found, don't throw an exception, but log it
-                AzureStorageHelperLibrary.Trace.LogInfo($"Event hub '{eventHubName}' was not found in '{namespaceMgr.Address}'.");
+                AzureStorageHelperLibrary.Trace.LogInfo(CallInfo.Site(), $"Event hub '{eventHubName}' was not found in '{namespaceMgr.Address}'.");
             }
             catch (MessagingException e)
             {
@@ -875,7 +874,7 @@ namespace AzureStorageHelpers
             // The sender connects with the given token, so it stops working once the token expires
             // or the publisher is revoked.
             var senderConnectionString = ServiceBusConnectionStringBuilder.CreateUsingSharedAccessSignature(namespaceMgr.Address, eventHubName, publisherId, publisherToken);
-            AzureStorageHelperLibrary.Trace.LogInfo($"Creating event hub publisher for publisher ID '{publisherId}'.");
+            AzureStorageHelperLibrary.Trace.LogInfo(CallInfo.Site(), $"Creating event hub publisher for publisher ID '{publisherId}'.");
             return EventHubSender.CreateFromConnectionString(senderConnectionString);
         }
 
@@ -952,12 +951,12 @@ namespace AzureStorageHelpers
                 if (!namespaceMgr.GetEventHub(eventHubName).Authorization.TryGetSharedAccessAuthorizationRule(authRuleName, out var authRule))
                 {
                     var errMsg = $"Event hub '{eventHubName}' doesn't have authorization rule '{authRuleName}' configured.";
-                    AzureStorageHelperLibrary.Trace.LogError(errMsg);
+                    AzureStorageHelperLibrary.Trace.LogError(CallInfo.Site(), errMsg);
                     // Exception type is what is used when we do a GetEventHub, so it is inconsistent, but matches the type of the namespace manager.
                     throw new MessagingEntityNotFoundException(errMsg);
                 }
 
-                AzureStorageHelperLibrary.Trace.LogInfo($"Caching primary key for authorization rule '{authRuleName}' configured on '{eventHubName}'.");
+                AzureStorageHelperLibrary.Trace.LogInfo(CallInfo.Site(), $"Caching primary key for authorization rule '{authRuleName}' configured on '{eventHubName}'.");
                 return authRule.PrimaryKey;
             });
         }

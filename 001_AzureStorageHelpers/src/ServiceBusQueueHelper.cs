@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using LoggerInterface;
 using Microsoft.ServiceBus.Messaging;
-using static AzureStorageHelperLibrary.Trace;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 using Polly;
 using System.Threading;
 using System.Threading.Tasks;

@@ -2,7 +2,7 @@ using LoggerInterface;
 using Microsoft.ServiceBus.Messaging;
 using Polly;
 using System;
-using static AzureStorageHelperLibrary.Trace;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 
 namespace AzureStorageHelpers
 {

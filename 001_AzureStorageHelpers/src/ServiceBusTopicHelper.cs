@@ -1,7 +1,7 @@
 using System;
 using LoggerInterface;
 using Microsoft.ServiceBus.Messaging;
-using static AzureStorageHelperLibrary.Trace;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 using Polly;
 using System.Threading;
 
@@ -235,7 +235,7 @@ namespace AzureStorageHelpers
                             // we have a way of detecting already-cancelled messages, in case they tried
                             // to cancel it before it was sent to schedule.  these scenarios do not need 
                             // retries, the error is correct and we can ignore it.
-                            LogWarning(CallInfo.Site(), $"Ignoring message already being cancelled exception when " +
+                            Trace.LogWarning(CallInfo.Site(), $"Ignoring message already being cancelled exception when " +
                                 $"canceling message with sequence number '{handle}' on topic " +
                                 $"'{topicClient.Path}'. Exception details:\n{exc}");
 
@@ -246,7 +246,7 @@ namespace AzureStorageHelpers
                             // we have a way of detecting already-cancelled messages, in case they tried
                             // to cancel it before it was sent to schedule.  these scenarios do not need 
                             // retries, the error is correct and we can ignore it.
-                            LogWarning(CallInfo.Site(), $"Ignoring message not found exception when canceling message " +
+                            Trace.LogWarning(CallInfo.Site(), $"Ignoring message not found exception when canceling message " +
                                 $"with sequence number '{handle}' on topic " +
                                 $"'{topicClient.Path}'. Exception details:\n{exc}");
 

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using AzureStorageHelperLibrary;
+using LoggerInterface;
+using static AzureStorageHelpers.AzureStorageHelperLibrary;
 using Microsoft.ServiceBus.Messaging;
 
 namespace AzureStorageHelpers
@@ -37,7 +38,7 @@ namespace AzureStorageHelpers
             {
                 // The original exception is logged before it is wrapped, so the operation name and
                 // full details are kept even if the caller only inspects the wrapper.
-                Trace.LogException($"Hit messaging exception while performing operation '{operationName}'.", messageException);
+                Trace.LogException(CallInfo.Site(), messageException, $"Hit messaging exception while performing operation '{operationName}'.");
 
                 // IsTransient is what separates retryable failures from permanent ones. Swapping
                 // these two throws would make callers retry errors that cannot succeed.
@@ -56,7 +57,7 @@ namespace AzureStorageHelpers
                 // A connection that is closing surfaces as InvalidOperationException, not
                 // MessagingException. It is matched on message text, so a change in the bus
                 // library's wording would stop this catch from matching.
-                Trace.LogWarning($"Hit connection closing exception while performing operation '{operationName}'. Treating this as a transient exception.");
+                Trace.LogWarning(CallInfo.Site(), $"Hit connection closing exception while performing operation '{operationName}'. Treating this as a transient exception.");
                 // This is logged only as a warning because the caller is expected to retry.
                 throw new AzureStorageTransientErrorException(ioex);
             }
@@ -80,7 +81,7 @@ namespace AzureStorageHelpers
             catch (MessagingException messageException)
             {
                 // The exception is logged with the operation name before it is wrapped.
-                Trace.LogException($"Hit messaging exception while performing operation '{operationName}'.", messageException);
+                Trace.LogException(CallInfo.Site(), messageException, $"Hit messaging exception while performing operation '{operationName}'.");
 
                 // Only transient messaging errors map to the retryable exception type.
                 if (messageException.IsTransient)
@@ -95,7 +96,7 @@ namespace AzureStorageHelpers
                 ioex.Message.Contains(ServiceBusConstants.AmqpConnectionClosingMessageSuffix))
             {
                 // The connection-closing case is matched by message text and treated as transient.
-                Trace.LogWarning($"Hit connection closing exception while performing operation '{operationName}'. Treating this as a transient exception.");
+                Trace.LogWarning(CallInfo.Site(), $"Hit connection closing exception while performing operation '{operationName}'. Treating this as a transient exception.");
                 throw new AzureStorageTransientErrorException(ioex);
             }
         }
@@ -120,7 +121,7 @@ namespace AzureStorageHelpers
             catch (MessagingException messageException)
             {
                 // The exception is logged with the operation name before it is wrapped.
-                Trace.LogException($"Hit messaging exception while performing operation '{operationName}'.", messageException);
+                Trace.LogException(CallInfo.Site(), messageException, $"Hit messaging exception while performing operation '{operationName}'.");
 
                 // Only transient messaging errors map to the retryable exception type.
                 if (messageException.IsTransient)
@@ -134,7 +135,7 @@ namespace AzureStorageHelpers
                 ioex.Message.Contains(ServiceBusConstants.AmqpConnectionClosingMessageSuffix))
             {
                 // The connection-closing case is matched by message text and treated as transient.
-                Trace.LogWarning($"Hit connection closing exception while performing operation '{operationName}'. Treating this as a transient exception.");
+                Trace.LogWarning(CallInfo.Site(), $"Hit connection closing exception while performing operation '{operationName}'. Treating this as a transient exception.");
                 throw new AzureStorageTransientErrorException(ioex);
             }
         }
@@ -157,7 +158,7 @@ namespace AzureStorageHelpers
             catch (MessagingException messageException)
             {
                 // The exception is logged with the operation name before it is wrapped.
-                Trace.LogException($"Hit messaging exception while performing operation '{operationName}'.", messageException);
+                Trace.LogException(CallInfo.Site(), messageException, $"Hit messaging exception while performing operation '{operationName}'.");
 
                 // Only transient messaging errors map to the retryable exception type.
                 if (messageException.IsTransient)
@@ -171,7 +172,7 @@ namespace AzureStorageHelpers
                 ioex.Message.Contains(ServiceBusConstants.AmqpConnectionClosingMessageSuffix))
             {
                 // The connection-closing case is matched by message text and treated as transient.
-                Trace.LogWarning($"Hit connection closing exception while performing operation '{operationName}'. Treating this as a transient exception.");
+                Trace.LogWarning(CallInfo.Site(), $"Hit connection closing exception while performing operation '{operationName}'. Treating this as a transient exception.");
                 throw new AzureStorageTransientErrorException(ioex);
             }
         }

@@ -132,5 +132,30 @@ namespace AzureStorageHelpers.Tests
             Assert.Equal(2u, new AzureStorageException(Env.Error(409, "EntityAlreadyExists", "2:The specified entity already exists.")).FailedOperationIndex);
             Assert.Null(new AzureStorageException(Env.Error(400, null, "Bad request")).FailedOperationIndex);
         }
+
+        [Fact]
+        public void MessagingErrorsAndRetry()
+        {
+            Assert.Throws<AzureStorageTransientErrorException>(() => ServiceBusUtilities.Invoke(() => throw new MessagingException("busy", isTransient: true), "op"));
+            var e = Assert.Throws<AzureMessagingException>(() => ServiceBusUtilities.Invoke<int>(() => throw new MessagingException("lost", errorCode: AzureMessagingExceptionErrorCode.MessageLockLostException), "op"));
+            Assert.Equal(AzureMessagingExceptionErrorCode.MessageLockLostException, e.ErrorCode);
+            Assert.Throws<AzureStorageTransientErrorException>(() => ServiceBusUtilities.Invoke(() => throw new InvalidOperationException(ServiceBusConstants.ConnectionClosingException), "op"));
+            Assert.Throws<InvalidOperationException>(() => ServiceBusUtilities.Invoke(() => throw new InvalidOperationException("other"), "op"));
+            int calls = 0;
+            Assert.Throws<AzureMessagingException>(() => ServiceBusConstants.DefaultServiceBusRetryPolicy.Execute(() => { calls++; ServiceBusUtilities.Invoke(() => throw new MessagingException("bad"), "op"); }));
+            Assert.Equal(1, calls);
+        }
+
+        [Fact]
+        public void KeyVaultErrorCodes()
+        {
+            var vaultError = new Microsoft.Azure.KeyVault.Models.KeyVaultErrorException("nf")
+            {
+                Body = new Microsoft.Azure.KeyVault.Models.KeyVaultError { Error = new Microsoft.Azure.KeyVault.Models.Error { Code = "SecretNotFound" } },
+                Response = new Microsoft.Rest.HttpResponseMessageWrapper { StatusCode = HttpStatusCode.NotFound },
+            };
+            var e = new AzureKeyVaultClientException(vaultError);
+            Assert.Equal((AzureKeyVaultExceptionErrorCode.SecretNotFound.ToString(), HttpStatusCode.NotFound), (e.ErrorCode, e.StatusCode));
+        }
     }
 }
