@@ -21,4 +21,11 @@ namespace Microsoft.ServiceBus.Messaging
         public bool IsTransient { get; protected set; }
         public MessagingExceptionDetail Detail { get; }
     }
+
+    public class MessagingEntityNotFoundException : MessagingException { public MessagingEntityNotFoundException(string message) : base(message, errorCode: 40400) { } }
+    public class MessagingEntityAlreadyExistsException : MessagingException { public MessagingEntityAlreadyExistsException(string message) : base(message, errorCode: 40900) { } }
+    public class MessageNotFoundException : MessagingException { public MessageNotFoundException(string message) : base(message, errorCode: 40400) { } }
+    public class MessageLockLostException : MessagingException { public MessageLockLostException(string message) : base(message, errorCode: 60000) { } }
+    public class SessionLockLostException : MessagingException { public SessionLockLostException(string message) : base(message, errorCode: 60000) { } }
+    public class PublisherRevokedException : MessagingException { public PublisherRevokedException(string message) : base(message, errorCode: 40103) { } }
 }
