@@ -117,7 +117,7 @@ namespace Microsoft.ServiceBus.Messaging
 
         private long NextSequenceNumber()
         {
-            var file = System.IO.Path.Combine(Dir, "$seq");
+            var file = System.IO.Path.Combine(Directory.CreateDirectory(Dir).FullName, "$seq");
             long seq = File.Exists(file) ? long.Parse(File.ReadAllText(file)) + 1 : 1;
             File.WriteAllText(file, seq.ToString());
             return seq;
