@@ -314,8 +314,9 @@ namespace Microsoft.WindowsAzure.Storage.Blob
         {
             lock (StubStore.Lock)
             {
+                var metadata = new Dictionary<string, string>(Metadata);
                 var meta = Check(accessCondition, true);
-                meta.Metadata = new Dictionary<string, string>(Metadata);
+                meta.Metadata = metadata;
                 Save(meta);
                 File.SetLastWriteTimeUtc(FilePath, DateTime.UtcNow);
                 Fill(FilePath);

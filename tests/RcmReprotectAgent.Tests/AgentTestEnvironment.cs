@@ -29,8 +29,16 @@ public static class AgentTestEnvironment
 
     public static string Data(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
 
+    /// <summary>
+    /// Starts the RCM stand-in with an empty out folder.
+    /// </summary>
     public static (RcmStandIn Server, string Url) StartRcm(string dataFile)
     {
+        if (Directory.Exists(RcmOut))
+        {
+            Directory.Delete(RcmOut, true);
+        }
+
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;

@@ -32,12 +32,12 @@ using RcmReprotectAgent.ChangeLogApplier.Parser.Impl;
 using RcmReprotectAgent.Config;
 using RcmReprotectAgent.ErrorHandling;
 using RcmReprotectAgent.LoggerInterface;
-using RcmReprotectAgent.Service.ChangeLogApplier.Applier.Impl;
-using RcmReprotectAgent.Service.ChangeLogApplier.Deleter.Impl;
 using RcmReprotectAgent.Utilities;
 
 namespace RcmReprotectAgent.Service
 {
+    using Constants = RcmAgentCommonLib.Utilities.Constants;
+
     /// <summary>
     /// Class handles RCM drain log action.
     /// </summary>

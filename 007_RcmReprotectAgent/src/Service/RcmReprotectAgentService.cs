@@ -20,7 +20,10 @@ namespace RcmReprotectAgent.Service
         /// The action handlers by the action type that the settings name.
         /// </summary>
         private static readonly Dictionary<string, Func<RcmActionSignature, ReprotectAgentSettings, RcmAgentPeriodicTaskBase<LogContext>>> HandlerFactories =
-            new Dictionary<string, Func<RcmActionSignature, ReprotectAgentSettings, RcmAgentPeriodicTaskBase<LogContext>>>();
+            new Dictionary<string, Func<RcmActionSignature, ReprotectAgentSettings, RcmAgentPeriodicTaskBase<LogContext>>>
+            {
+                { "ReprotectDrainLogs", (action, settings) => new DrainActionHandler(action, settings) },
+            };
 
         private ActionsTask actionsTask;
 

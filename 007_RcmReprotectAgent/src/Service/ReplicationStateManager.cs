@@ -1,5 +1,6 @@
 namespace RcmReprotectAgent.Service
 {
+    using Constants = RcmAgentCommonLib.Utilities.Constants;
     using RcmReprotectAgent.Utilities;
     using System;
     using System.Collections.Generic;

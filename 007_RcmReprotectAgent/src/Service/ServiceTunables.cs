@@ -6,11 +6,15 @@ namespace RcmReprotectAgent.Service
     using RcmAgentCommonLib.Config;
     using RcmAgentCommonLib.Service;
     using RcmAgentCommonLib.Utilities;
+    using RcmReprotectAgent.ChangeLogApplier.Applier.Contract;
+    using RcmReprotectAgent.ChangeLogApplier.Deleter.Contract;
+    using RcmReprotectAgent.ChangeLogApplier.Downloader.Contract;
 
     /// <summary>
     /// The agent's tunables.
     /// </summary>
-    public sealed class ServiceTunables : ILoggerTunables, IRcmAgentTaskTunables, IServiceControllerTunables, IConfiguratorTunables
+    public sealed class ServiceTunables : ILoggerTunables, IRcmAgentTaskTunables, IServiceControllerTunables, IConfiguratorTunables,
+        IDrainActionHandlerTunables, IReplicationStateManagerTunables, IDifferentialFileDownloaderTunables, IDifferentialFileApplierTunables, IDifferentialFileDeleterTunables
     {
         public static readonly ServiceTunables Instance = new ServiceTunables();
 
@@ -18,7 +22,7 @@ namespace RcmReprotectAgent.Service
         {
         }
 
-        public bool IsDebugLoggingEnabled => false;
+        public bool DebugLoggingEnabled => false;
 
         public TimeSpan TaskStopTimeout => TimeSpan.FromMinutes(2);
 
@@ -34,6 +38,60 @@ namespace RcmReprotectAgent.Service
         /// How often the running service refreshes its settings from RCM.
         /// </summary>
         public TimeSpan SettingsRefreshInterval => TimeSpan.FromMinutes(1);
+
+        /// <summary>
+        /// How long the drain job waits between runs when there is nothing to drain.
+        /// </summary>
+        public TimeSpan DrainLogsInterval => TimeSpan.FromSeconds(30);
+
+        /// <summary>
+        /// How long before the log container's SAS expires it is renewed.
+        /// </summary>
+        public TimeSpan SasRenewalWindow => TimeSpan.FromHours(1);
+
+        public bool IsNaggleEnabled => false;
+
+        public uint MaxDiferentialFilesToEnumerate => 100;
+
+        public int MaxConcurrentDownloads => 4;
+
+        public int MaxQueueLengthForDifferentialDownloader => 8;
+
+        public int MaxConcurrentFilesToParse => 2;
+
+        public int MaxQueueLengthForDifferentialParser => 4;
+
+        public int MaxQueueLengthForDifferentialApplier => 4;
+
+        public int MaxConcurrentDeletes => 4;
+
+        public int MaxQueueLengthForDifferentialDeleter => 8;
+
+        public TimeSpan RpoThresholdRequiringResync => TimeSpan.FromDays(7);
+
+        public TimeSpan MinElapsedTimeSinceLastSyncToCheckForLag => TimeSpan.FromHours(6);
+
+        public int MaxRpoLagPercentageSinceLastResync => 200;
+
+        public bool IsResyncDuetoRpoLagEnabled => false;
+
+        public bool IsChecksumValidationEnabled => true;
+
+        public bool CheckAndVerifyLogsAppliedDI => true;
+
+        public uint MaxAsyncIoSize => 4 * 1024 * 1024;
+
+        public uint MaxAsyncWrites => 16;
+
+        public uint MaxMemoryUsageForAsyncIo => 64 * 1024 * 1024;
+
+        public bool IsDiskWriteFlushEnabled => true;
+
+        public bool IsApplyStatsLoggingEnabled => true;
+
+        public long SparsenessThresholdForWriteRandomness => 1024 * 1024;
+
+        public bool IsDeleteStatsLoggingEnabled => true;
 
         public bool SkipServerSslCertValidation => false;
 

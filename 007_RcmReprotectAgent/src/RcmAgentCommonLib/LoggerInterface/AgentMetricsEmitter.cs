@@ -58,6 +58,43 @@ namespace RcmAgentCommonLib.LoggerInterface
             metricsHelper.Log("UnexpectedCodePathHit", dimensions, annotationsDictionary);
         }
 
+        public static void LogFilesWithoutMetadata(string SubscriptionId, long logValue, FilesWithoutMetadataAnnotationType annotations)
+        {
+            if (metricsHelper == null)
+            {
+                return;
+            }
+
+            var dimensions = new OrderedDictionary { { "SubscriptionId", SubscriptionId } };
+            var annotationsDictionary = new OrderedDictionary
+            {
+                { "StorageAccountArmId", annotations.StorageAccountArmId },
+                { "ContainerName", annotations.ContainerName },
+                { "ReplicationPairId", annotations.ReplicationPairId },
+                { "Files", annotations.Files },
+            };
+            metricsHelper.Log("FilesWithoutMetadata", logValue, dimensions, annotationsDictionary);
+        }
+
+        public class FilesWithoutMetadataAnnotationType
+        {
+            public FilesWithoutMetadataAnnotationType(string StorageAccountArmId, string ContainerName, string ReplicationPairId, string Files)
+            {
+                this.StorageAccountArmId = StorageAccountArmId;
+                this.ContainerName = ContainerName;
+                this.ReplicationPairId = ReplicationPairId;
+                this.Files = Files;
+            }
+
+            public string StorageAccountArmId { get; }
+
+            public string ContainerName { get; }
+
+            public string ReplicationPairId { get; }
+
+            public string Files { get; }
+        }
+
         public class UnexpectedCodePathHitAnnotationType
         {
             public UnexpectedCodePathHitAnnotationType(string FilePath, string LineNumber, string Message)

@@ -149,15 +149,15 @@ namespace RcmAgentCommonLib.LoggerInterface
         public void LogEvent(IRcmAgentEvent rcmAgentEvent, [CallerMemberName] string method = "", [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
             this.LogEvent(CallInfo.Site(method, file, line), rcmAgentEvent.EventId, rcmAgentEvent.Message);
 
-        public void LogException(Exception exception, string message = null, [CallerMemberName] string method = "", [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
+        public void LogException(Exception ex, string message = null, [CallerMemberName] string method = "", [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
         {
             if (message == null)
             {
-                this.LogException(CallInfo.Site(method, file, line), exception);
+                this.LogException(CallInfo.Site(method, file, line), ex);
             }
             else
             {
-                this.LogException(CallInfo.Site(method, file, line), exception, "{0}", message);
+                this.LogException(CallInfo.Site(method, file, line), ex, "{0}", message);
             }
         }
 

@@ -13,7 +13,6 @@ namespace RcmAgentCommonLib.Service
     public abstract class RcmAgentPeriodicTaskBase<TLogContext>
         where TLogContext : RcmAgentCommonLogContext, new()
     {
-        private readonly IRcmAgentTaskTunables tunables;
         private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         private Task task;
 
@@ -22,7 +21,7 @@ namespace RcmAgentCommonLib.Service
             RcmAgentTaskLogContext taskLogContext,
             RcmAgentCommonLogger<TLogContext> logger)
         {
-            this.tunables = tunables;
+            this.Tunables = tunables;
             this.TaskLogContext = taskLogContext;
             this.LoggerInstance = logger;
         }
@@ -34,6 +33,18 @@ namespace RcmAgentCommonLib.Service
         public bool IsRunning => this.task != null && !this.task.IsCompleted;
 
         public bool IsWorkCompleted => this.IsWorkCompletedInternal;
+
+        /// <summary>
+        /// When the task last showed that its run is making progress.
+        /// </summary>
+        public DateTime LastHeartbeatUtc { get; private set; } = DateTime.UtcNow;
+
+        protected IRcmAgentTaskTunables Tunables { get; }
+
+        /// <summary>
+        /// The log context of the task's thread.
+        /// </summary>
+        protected TLogContext LogContext => this.LoggerInstance.GetLogContext();
 
         protected RcmAgentCommonLogger<TLogContext> LoggerInstance { get; }
 
@@ -63,10 +74,32 @@ namespace RcmAgentCommonLib.Service
         {
             this.cancellationTokenSource.Cancel();
             this.SendStopRequestInternal();
-            if (this.task != null && !this.task.Wait(this.tunables.TaskStopTimeout))
+            if (this.task != null && !this.task.Wait(this.Tunables.TaskStopTimeout))
             {
-                this.LoggerInstance.LogWarning($"Task '{this.Identifier}' did not stop within {this.tunables.TaskStopTimeout}.");
+                this.LoggerInstance.LogWarning($"Task '{this.Identifier}' did not stop within {this.Tunables.TaskStopTimeout}.");
             }
+        }
+
+        /// <summary>
+        /// Sets the task's ids on its thread's log context, then what the task adds.
+        /// </summary>
+        protected void SetLogContext()
+        {
+            this.TaskLogContext.ClientRequestId = this.ClientRequestId;
+            this.TaskLogContext.ActivityId = this.ActivityId;
+            this.TaskLogContext.ServiceActivityId = this.ServiceActivityId;
+            this.LoggerInstance.MergeLogContext(new TLogContext
+            {
+                ClientRequestId = this.ClientRequestId,
+                ActivityId = Guid.Parse(this.ActivityId),
+                ServiceActivityId = this.ServiceActivityId,
+            });
+            this.MergeLogContext();
+        }
+
+        protected void UpdateTaskHeartbeat()
+        {
+            this.LastHeartbeatUtc = DateTime.UtcNow;
         }
 
         protected abstract void PerformWorkOneInvocation();
@@ -81,16 +114,7 @@ namespace RcmAgentCommonLib.Service
 
         private void Run()
         {
-            this.TaskLogContext.ClientRequestId = this.ClientRequestId;
-            this.TaskLogContext.ActivityId = this.ActivityId;
-            this.TaskLogContext.ServiceActivityId = this.ServiceActivityId;
-            this.LoggerInstance.MergeLogContext(new TLogContext
-            {
-                ClientRequestId = this.ClientRequestId,
-                ActivityId = Guid.Parse(this.ActivityId),
-                ServiceActivityId = this.ServiceActivityId,
-            });
-            this.MergeLogContext();
+            this.SetLogContext();
             this.LoggerInstance.LogInfo($"Task '{this.Identifier}' started.");
 
             try
@@ -101,6 +125,7 @@ namespace RcmAgentCommonLib.Service
                     {
                         if (this.IsReadyToRun())
                         {
+                            this.UpdateTaskHeartbeat();
                             this.PerformWorkOneInvocation();
                         }
                     }

@@ -36,7 +36,7 @@ namespace RcmAgentCommonLib.Service
 
     public interface ILoggerTunables
     {
-        bool IsDebugLoggingEnabled { get; }
+        bool DebugLoggingEnabled { get; }
     }
 
     public interface IRcmAgentTaskTunables

@@ -1,4 +1,4 @@
-namespace RcmReprotectAgent.Service.ChangeLogApplier.Deleter.Impl
+namespace RcmReprotectAgent.ChangeLogApplier.Deleter.Impl
 {
     using System;
     using System.IO;
@@ -10,11 +10,13 @@ namespace RcmReprotectAgent.Service.ChangeLogApplier.Deleter.Impl
     using RcmAgentCommonLib.LoggerInterface;
     using RcmAgentCommonLib.Service;
     using RcmAgentCommonLib.Storage.Contract;
+    using RcmAgentCommonLib.Utilities;
     using RcmCommonUtils;
     using RcmContract;
     using RcmReprotectAgent.ChangeLogApplier.Deleter.Contract;
     using RcmReprotectAgent.Config;
     using RcmReprotectAgent.ErrorHandling;
+    using RcmReprotectAgent.Service;
     using LoggingInterface = global::LoggerInterface;
 
     /// <summary>
