@@ -206,7 +206,10 @@ namespace RcmAgentCommonLib.LoggerInterface
             public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, Microsoft.Extensions.Logging.EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
             {
                 var evt = state as EventBase;
-                string message = formatter(state, exception);
+                // A metric carries no message; its name, value, dimensions and annotations are written.
+                string message = state is MetricEventBase metric
+                    ? $"Metric {metric.MetricName}={metric.MetricValue} {metric.Dimensions} {metric.Annotations}"
+                    : formatter(state, exception);
                 if (this.EchoToConsole && logLevel >= Microsoft.Extensions.Logging.LogLevel.Warning && !message.Contains("Exception: "))
                 {
                     Console.Error.WriteLine(message);
