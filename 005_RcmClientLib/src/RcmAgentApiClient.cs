@@ -106,5 +106,20 @@ namespace RcmClientLib
                 },
                 creds.RetryPolicy);
         }
+
+        public static void SendMonitoringMessage(
+            this RcmCreds creds,
+            SendMonitoringMessageInput input,
+            ClientOperationContext operationContext)
+        {
+            RcmClientHelper.InvokeService(
+                (IContextChannel)creds.AgentClient,
+                operationContext,
+                () =>
+                {
+                    creds.AgentClient.SendMonitoringMessage(input);
+                },
+                creds.RetryPolicy);
+        }
     }
 }

@@ -82,8 +82,24 @@ namespace RcmContract
         }
     }
 
+    /// <summary>
+    /// A monitoring message that a component pushes through RCM: the serialized message and its
+    /// properties, keyed by MonitoringMsgEnum.MonitoringMessageProperty names.
+    /// </summary>
+    public class SendMonitoringMessageInput
+    {
+        public string SourceMachineId { get; set; }
+        public string MessageBody { get; set; }
+        public Dictionary<string, string> MessageProperties { get; set; }
+    }
+
+    /// <summary>
+    /// An action on a whole protected machine (its protection pair), e.g. ReportVmHealth.
+    /// </summary>
     public class RcmProtectionPairAction
     {
+        public string ActionType { get; set; }
+
         public override string ToString() => RcmDataContractUtils.RcmSafeToString(this);
     }
 

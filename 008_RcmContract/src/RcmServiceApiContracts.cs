@@ -86,7 +86,6 @@ namespace RcmContract
     public class RenewEventHubSasUriInput { }
     public class ReprotectInput { }
     public class SendDiagnosticLogInput { }
-    public class SendMonitoringMessageInput { }
     public class SetAzureToOnPremFailoverCustomPropertiesInput { }
     public class SetOnPremToAzureFailoverCustomPropertiesInput { }
     public class SoftwareDownloadFromApplianceDetails { }

@@ -19,7 +19,7 @@ namespace RcmServer
         private static readonly string[] NotedCalls =
         {
             "AzureToOnPremSetResyncRequired", "AzureToOnPremRenewReprotectAgentDiffSyncLogCtrSasUri", "CompleteResync",
-            "SetResyncRequired", "cbtcompleteinitialreplication", "cbtsetresyncrequired", "cbtcompleteresync", "cbtresumecompleted"
+            "SetResyncRequired", "cbtcompleteinitialreplication", "cbtsetresyncrequired", "cbtcompleteresync", "cbtresumecompleted", "SendMonitoringMessage"
         };
 
         private readonly HttpListener listener = new HttpListener();

@@ -20,7 +20,11 @@ namespace RcmReprotectAgent.Service
         /// The action handlers by the action type that the settings name.
         /// </summary>
         private static readonly Dictionary<string, Func<RcmActionSignature, ReprotectAgentSettings, RcmAgentPeriodicTaskBase<LogContext>>> HandlerFactories =
-            new Dictionary<string, Func<RcmActionSignature, ReprotectAgentSettings, RcmAgentPeriodicTaskBase<LogContext>>>();
+            new Dictionary<string, Func<RcmActionSignature, ReprotectAgentSettings, RcmAgentPeriodicTaskBase<LogContext>>>
+            {
+                { "ReprotectSync", (action, settings) => new SyncActionHandler(action, settings) },
+                { "ReportVmHealth", (action, settings) => new ReportVmHealthActionHandler(action, settings) },
+            };
 
         private ActionsTask actionsTask;
 
@@ -47,12 +51,16 @@ namespace RcmReprotectAgent.Service
         protected override void OnStop() => this.StopInternal();
 
         /// <summary>
-        /// The actions that the settings hold, each with the handler it needs.
+        /// The actions that the settings hold, each with the handler it needs: those of a disk
+        /// (replication pair) and those of a whole machine (protection pair, without disk).
         /// </summary>
         private static IEnumerable<RcmActionSignature> EnumerateActions(ReprotectAgentSettings settings) =>
             settings.ReplicationSettings.SelectMany(machine => machine.Value.RcmReplicationPairActions
                 .Where(action => HandlerFactories.ContainsKey(action.ActionType))
-                .Select(action => new RcmActionSignature($"{machine.Key}_{action.DiskId}_{action.ActionType}", action.ActionType, machine.Key, action.DiskId)));
+                .Select(action => new RcmActionSignature($"{machine.Key}_{action.DiskId}_{action.ActionType}", action.ActionType, machine.Key, action.DiskId))
+                .Concat(machine.Value.RcmProtectionPairActions
+                    .Where(action => HandlerFactories.ContainsKey(action.ActionType))
+                    .Select(action => new RcmActionSignature($"{machine.Key}_{action.ActionType}", action.ActionType, machine.Key, null))));
 
         /// <summary>
         /// Refreshes the settings and starts, refreshes and stops the action handlers to match them.

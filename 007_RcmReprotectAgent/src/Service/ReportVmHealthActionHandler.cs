@@ -355,7 +355,7 @@ namespace RcmReprotectAgent.Service
                     .ConstructHealthMessage(
                         reprotectAgentVmHealthMsg,
                         this.RcmActionSignature.SourceMachineId,
-                        this.AgentSettingsInUse.GetMsgContextForAssociatedSourceMachine(this.RcmActionSignature.SourceMachineId));
+                        this.AgentSettingsInUse.TryGetMsgContextForAssociatedSourceMachine(this.RcmActionSignature.SourceMachineId, out string msgContext) ? msgContext : null);
                 this.healthMessageSender.Send(healthMessageInput);
                 LoggerInstance.LogInfo(CallInfo.Site(), "Vm health message for machine '" + this.RcmActionSignature.SourceMachineId + "' successfully sent.");
             }

@@ -60,6 +60,11 @@ namespace RcmReprotectAgent.Service
         /// </summary>
         public string SyncActionHandlerExecutablePath => Path.Combine(this.InstallLocation, "DataProtectionSyncRcm.exe");
 
+        /// <summary>
+        /// The sync program's local preferences, handed to it in its input file.
+        /// </summary>
+        public string DataProtectionLocalPrefFilePath => Path.Combine(this.DataFolder, "Config", "DataProtectionSyncRcmLocalPreferences.json");
+
         public string CreateAndGetReplicationStateFolderPath(string sourceMachineId, string diskId, string replicationStateRootFolderPath, string replicationStateSubFolderPath)
         {
             string path = Path.Combine(replicationStateRootFolderPath, sourceMachineId, diskId, replicationStateSubFolderPath ?? string.Empty);

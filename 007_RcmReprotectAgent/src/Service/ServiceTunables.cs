@@ -10,7 +10,8 @@ namespace RcmReprotectAgent.Service
     /// <summary>
     /// The agent's tunables.
     /// </summary>
-    public sealed class ServiceTunables : ILoggerTunables, IRcmAgentTaskTunables, IServiceControllerTunables, IConfiguratorTunables
+    public sealed class ServiceTunables : ILoggerTunables, IRcmAgentTaskTunables, IServiceControllerTunables, IConfiguratorTunables,
+        IRcmProcessBasedAgentTaskTunables, IReportVmHealthActionHandlerTunables
     {
         public static readonly ServiceTunables Instance = new ServiceTunables();
 
@@ -40,5 +41,18 @@ namespace RcmReprotectAgent.Service
         public SecurityProtocolType SecurityProtocolType => SecurityProtocolType.Tls12;
 
         public ConnectivityMode ServiceBusConnectivityMode => ConnectivityMode.Https;
+
+        /// <summary>
+        /// How long after the sync program ends it is run again.
+        /// </summary>
+        public TimeSpan ProcessRunInterval => TimeSpan.FromMinutes(5);
+
+        public int MaxConcurrentProcesses => 8;
+
+        public TimeSpan MinWaitTimeBetweenPeriodicReportingOfVmHealth => TimeSpan.FromMinutes(5);
+
+        public TimeSpan RpoWarningThreshold => TimeSpan.FromMinutes(30);
+
+        public TimeSpan RpoCriticalThreshold => TimeSpan.FromHours(1);
     }
 }

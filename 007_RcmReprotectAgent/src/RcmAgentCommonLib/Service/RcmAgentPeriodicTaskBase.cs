@@ -69,6 +69,23 @@ namespace RcmAgentCommonLib.Service
             }
         }
 
+        /// <summary>
+        /// Sets the task's ids on its thread's log context, then what the task adds.
+        /// </summary>
+        protected void SetLogContext()
+        {
+            this.TaskLogContext.ClientRequestId = this.ClientRequestId;
+            this.TaskLogContext.ActivityId = this.ActivityId;
+            this.TaskLogContext.ServiceActivityId = this.ServiceActivityId;
+            this.LoggerInstance.MergeLogContext(new TLogContext
+            {
+                ClientRequestId = this.ClientRequestId,
+                ActivityId = Guid.Parse(this.ActivityId),
+                ServiceActivityId = this.ServiceActivityId,
+            });
+            this.MergeLogContext();
+        }
+
         protected abstract void PerformWorkOneInvocation();
 
         protected abstract void MergeLogContext();
@@ -81,16 +98,7 @@ namespace RcmAgentCommonLib.Service
 
         private void Run()
         {
-            this.TaskLogContext.ClientRequestId = this.ClientRequestId;
-            this.TaskLogContext.ActivityId = this.ActivityId;
-            this.TaskLogContext.ServiceActivityId = this.ServiceActivityId;
-            this.LoggerInstance.MergeLogContext(new TLogContext
-            {
-                ClientRequestId = this.ClientRequestId,
-                ActivityId = Guid.Parse(this.ActivityId),
-                ServiceActivityId = this.ServiceActivityId,
-            });
-            this.MergeLogContext();
+            this.SetLogContext();
             this.LoggerInstance.LogInfo($"Task '{this.Identifier}' started.");
 
             try
