@@ -334,7 +334,7 @@ namespace RcmReprotectAgent.Service
                 this.RcmActionSignature.SourceMachineId,
                 this.RcmActionSignature.DiskId,
                 ReplicationStateRootFolderPath,
-                String.Empty);
+                RefreshedAgentSettings.ReplicationSettings[this.RcmActionSignature.SourceMachineId].ReplicationPairsProperties[this.RcmActionSignature.DiskId].ReplicationStateSubFolderPath);
             if (File.Exists(resyncRequiredFilePath))
             {
                 File.Delete(resyncRequiredFilePath);
