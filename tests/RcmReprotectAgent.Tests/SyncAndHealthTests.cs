@@ -35,7 +35,7 @@ public class SyncAndHealthTests : IDisposable
     private static string Log => File.ReadAllText(Path.Combine(ServiceProperties.Instance.DefaultLogFolder, "RcmReprotectAgent.log"));
 
     private static string StateFile => ReplicationStatePathUtils.GetAppliedInfoFilePath(
-        "machine-1", "disk-1", Configurator.Instance.GetReplicationStateRootFolderPath(), null);
+        "machine-1", "disk-1", Configurator.Instance.GetReplicationStateRootFolderPath(), "pair-1");
 
     public void Dispose()
     {
@@ -47,7 +47,7 @@ public class SyncAndHealthTests : IDisposable
     [Fact]
     public void ServiceRunsTheSyncProgramWithItsInputFile()
     {
-        string marker = ReplicationStatePathUtils.GetResyncRequiredFilePath("machine-1", "disk-1", Configurator.Instance.GetReplicationStateRootFolderPath(), string.Empty);
+        string marker = ReplicationStatePathUtils.GetResyncRequiredFilePath("machine-1", "disk-1", Configurator.Instance.GetReplicationStateRootFolderPath(), "pair-1");
         File.WriteAllText(marker, string.Empty);
         string record = Path.Combine(SyncOut, "DataProtectionSyncRcm.jsonl");
         File.Delete(record);
