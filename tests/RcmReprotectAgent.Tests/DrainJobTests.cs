@@ -47,7 +47,9 @@ public class DrainJobTests
     /// Configures and registers the agent with a fresh RCM stand-in, runs the drain job on the
     /// given files until the container is empty (or ten seconds pass), then unregisters.
     /// </summary>
-    private static byte[] Drain(params (ulong Offset, byte[] Data)[] files)
+    private static byte[] Drain(params (ulong Offset, byte[] Data)[] files) => Drain(Settings(), files);
+
+    private static byte[] Drain(ReprotectAgentSettings settings, params (ulong Offset, byte[] Data)[] files)
     {
         Directory.CreateDirectory(Path.Combine(Root, "disks"));
         foreach (string folder in new[] { Path.Combine(Root, "agent", "ReplicationState"), ContainerFolder })
@@ -67,7 +69,7 @@ public class DrainJobTests
         {
             Run("configure", "/ApplianceConfigLocation:" + Data("applianceconfig.json"));
             Run("register", "/RcmServiceUri:" + url);
-            var handler = new DrainActionHandler(new RcmActionSignature("drain", "ReprotectDrainLogs", "machine-1", "disk-1"), Settings());
+            var handler = new DrainActionHandler(new RcmActionSignature("drain", "ReprotectDrainLogs", "machine-1", "disk-1"), settings);
             handler.Start();
             for (int i = 0; i < 100 && Directory.GetFiles(ContainerFolder).Any() && !File.Exists(ResyncNotes); i++)
             {
@@ -127,6 +129,20 @@ public class DrainJobTests
         {
             File.Delete(Path.Combine(Root, "disks", "disk-1.online"));
         }
+    }
+
+    [Fact]
+    public void LogContainerSasNearItsExpiryIsRenewedThroughRcm()
+    {
+        var settings = Settings();
+        var action = settings.ReplicationSettings["machine-1"].RcmReplicationPairActions[0];
+        var payload = RcmDataContractUtils.JsonDeserialize<ReprotectAgentDrainLogSettings>(action.InputPayload);
+        payload.TransportSettings.SasUriExpirationTime = DateTime.UtcNow.AddMinutes(30).Ticks;
+        action.InputPayload = RcmDataContractUtils.JsonSerialize(payload);
+
+        Drain(settings, (0, new byte[512]));
+
+        Assert.Single(File.ReadAllLines(Path.Combine(RcmOut, "AzureToOnPremRenewReprotectAgentDiffSyncLogCtrSasUri.jsonl")));
     }
 
     public class RcmStandInData
