@@ -61,15 +61,10 @@ namespace RcmAgentCommonLib.LoggerInterface
     }
 
     /// <summary>
-    /// Log context that a task sets on its own thread before each run.
+    /// The log context a task runs with: the task base sets the task's ids on its thread (SetLogContext).
     /// </summary>
     public class RcmAgentTaskLogContext
     {
-        public string ClientRequestId { get; set; }
-
-        public string ActivityId { get; set; }
-
-        public string ServiceActivityId { get; set; }
     }
 
     /// <summary>

@@ -22,7 +22,6 @@ namespace RcmAgentCommonLib.Service
             RcmAgentCommonLogger<TLogContext> logger)
         {
             this.Tunables = tunables;
-            this.TaskLogContext = taskLogContext;
             this.LoggerInstance = logger;
         }
 
@@ -47,8 +46,6 @@ namespace RcmAgentCommonLib.Service
         protected TLogContext LogContext => this.LoggerInstance.GetLogContext();
 
         protected RcmAgentCommonLogger<TLogContext> LoggerInstance { get; }
-
-        protected RcmAgentTaskLogContext TaskLogContext { get; }
 
         protected CancellationToken CancellationToken => this.cancellationTokenSource.Token;
 
@@ -85,9 +82,6 @@ namespace RcmAgentCommonLib.Service
         /// </summary>
         protected void SetLogContext()
         {
-            this.TaskLogContext.ClientRequestId = this.ClientRequestId;
-            this.TaskLogContext.ActivityId = this.ActivityId;
-            this.TaskLogContext.ServiceActivityId = this.ServiceActivityId;
             this.LoggerInstance.MergeLogContext(new TLogContext
             {
                 ClientRequestId = this.ClientRequestId,

@@ -58,12 +58,10 @@ namespace RcmAgentCommonLib.Service
             lock (this.settingsLock)
             {
                 TSettings merged = this.MergeExistingSettings(this.GetSettings(), received);
-                foreach (string machineId in this.EnumeratePurgedMachinesInternal(merged).Concat(this.EnumerateDisassociatedMachinesInternal(merged)).ToList())
+                var present = this.EnumerateMachineIDsForWhichReplicationSettingsArePresentInternal(merged);
+                foreach (string machineId in this.EnumeratePurgedMachinesInternal(merged).Concat(this.EnumerateDisassociatedMachinesInternal(merged)).Distinct().Where(present.Contains).ToList())
                 {
-                    if (this.EnumerateMachineIDsForWhichReplicationSettingsArePresentInternal(merged).Contains(machineId))
-                    {
-                        this.RemoveMachineSettingsInternal(merged, machineId);
-                    }
+                    this.RemoveMachineSettingsInternal(merged, machineId);
                 }
 
                 this.UpdateAgentSettings(merged, saveWithoutEncryption: true);
