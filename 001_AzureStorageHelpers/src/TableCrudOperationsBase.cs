@@ -74,8 +74,8 @@ namespace AzureStorageHelpers
 
             // Picks the table from the first entity to update, falling back to the first entity to
             // insert when there are none to update. The early return guarantees at least one list
-            // is non-empty, so First() cannot throw here.
-            var tableName = tableNameResolver(((IEnumerable<TableServiceEntity>)entityToUpdate).DefaultIfEmpty(entityToInsertOrMerge.First()).FirstOrDefault());
+            // is non-empty, so the two lists together have a first entity.
+            var tableName = tableNameResolver(((IEnumerable<TableServiceEntity>)entityToUpdate).Concat(entityToInsertOrMerge).First());
 
             // Callback entities come first in the combined list, followed by the caller's
             // entities.
@@ -149,8 +149,8 @@ namespace AzureStorageHelpers
 
             // Picks the table from the first entity to update, falling back to the first entity to
             // insert when there are none to update. The early return guarantees at least one list
-            // is non-empty, so First() cannot throw here.
-            var tableName = tableNameResolver(((IEnumerable<TableServiceEntity>)entityToUpdate).DefaultIfEmpty(entityToInsert.First()).FirstOrDefault());
+            // is non-empty, so the two lists together have a first entity.
+            var tableName = tableNameResolver(((IEnumerable<TableServiceEntity>)entityToUpdate).Concat(entityToInsert).First());
 
             // Callback entities come first in the combined list, followed by the caller's
             // entities.

@@ -664,7 +664,7 @@ namespace LoggerInterface
                 var endIndex = startIndex + availableChars;
 
                 // If we reach the end of the message string.
-                if (endIndex > message.Length)
+                if (endIndex >= message.Length)
                 {
                     break;
                 }

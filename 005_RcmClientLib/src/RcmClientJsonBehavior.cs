@@ -39,6 +39,36 @@ namespace RcmClientLib
         {
         }
 
+        /// <summary>
+        /// The reply body as JSON text: raw when the mapper called it raw, else JSON.
+        /// </summary>
+        internal static string ReadJson(Message message)
+        {
+            object format;
+            message.Properties.TryGetValue(WebBodyFormatMessageProperty.Name, out format);
+            using (var reader = message.GetReaderAtBodyContents())
+            {
+                byte[] json = (format as WebBodyFormatMessageProperty)?.Format == WebContentFormat.Raw
+                    ? reader.ReadElementContentAsBase64()
+                    : ToJson(reader);
+                return Encoding.UTF8.GetString(json);
+            }
+        }
+
+        /// <summary>
+        /// JSON text back from the JSON-to-XML mapping that the web encoder reads JSON into.
+        /// </summary>
+        private static byte[] ToJson(XmlDictionaryReader reader)
+        {
+            var json = new MemoryStream();
+            using (var writer = JsonReaderWriterFactory.CreateJsonWriter(json))
+            {
+                writer.WriteNode(reader, false);
+            }
+
+            return json.ToArray();
+        }
+
         private class JsonFormatter : IClientMessageFormatter
         {
             private readonly IClientMessageFormatter webFormatter;
@@ -92,29 +122,7 @@ namespace RcmClientLib
                     return null;
                 }
 
-                object format;
-                message.Properties.TryGetValue(WebBodyFormatMessageProperty.Name, out format);
-                using (var reader = message.GetReaderAtBodyContents())
-                {
-                    byte[] json = (format as WebBodyFormatMessageProperty)?.Format == WebContentFormat.Raw
-                        ? reader.ReadElementContentAsBase64()
-                        : ToJson(reader);
-                    return JsonConvert.DeserializeObject(Encoding.UTF8.GetString(json), this.returnType);
-                }
-            }
-
-            /// <summary>
-            /// JSON text back from the JSON-to-XML mapping that the web encoder reads JSON into.
-            /// </summary>
-            private static byte[] ToJson(XmlDictionaryReader reader)
-            {
-                var json = new MemoryStream();
-                using (var writer = JsonReaderWriterFactory.CreateJsonWriter(json))
-                {
-                    writer.WriteNode(reader, false);
-                }
-
-                return json.ToArray();
+                return JsonConvert.DeserializeObject(ReadJson(message), this.returnType);
             }
         }
 

@@ -10,6 +10,7 @@ namespace RcmClientLib
     /// Service error as an exception: keeps every field of the RcmError, including the
     /// component-reported details the base class has no place for.
     /// </summary>
+    [Serializable]
     public class RcmException : ClientLibException
     {
         /// <summary>

@@ -307,13 +307,18 @@ namespace Microsoft.WindowsAzure.Storage.Table
         public IEnumerable<TElement> Execute(TableRequestOptions requestOptions = null, OperationContext operationContext = null) =>
             ((IQueryable<TElement>)new QueryProvider(table, rootType, resolver).Rebase(Expression, out var q).Provider.CreateQuery<TElement>(q)).ToList();
 
-        /// <summary>Segments of 1000; the token carries the position of the next result.</summary>
+        /// <summary>
+        /// Segments of the query's last Take (its take count), else of 1000; the token carries the position of the next result.
+        /// </summary>
         public TableQuerySegment<TElement> ExecuteSegmented(TableContinuationToken token, TableRequestOptions requestOptions = null, OperationContext operationContext = null)
         {
-            var all = Execute().ToList();
+            var take = Expression as MethodCallExpression;
+            bool isTake = take?.Method.DeclaringType == typeof(System.Linq.Queryable) && take.Method.Name == "Take";
+            int size = isTake ? (int)((ConstantExpression)take.Arguments[1]).Value : SegmentSize;
+            var all = (isTake ? new TableQuery<TElement>(table, take.Arguments[0], rootType, resolver) : this).Execute().ToList();
             int skip = token == null ? 0 : int.Parse(token.NextRowKey);
-            return new TableQuerySegment<TElement>(all.Skip(skip).Take(SegmentSize).ToList(),
-                skip + SegmentSize < all.Count ? new TableContinuationToken { NextPartitionKey = "", NextRowKey = (skip + SegmentSize).ToString(), NextTableName = table.Name } : null);
+            return new TableQuerySegment<TElement>(all.Skip(skip).Take(size).ToList(),
+                skip + size < all.Count ? new TableContinuationToken { NextPartitionKey = "", NextRowKey = (skip + size).ToString(), NextTableName = table.Name } : null);
         }
 
         public Task<TableQuerySegment<TElement>> ExecuteSegmentedAsync(TableContinuationToken token) => StubStore.Run(() => ExecuteSegmented(token));

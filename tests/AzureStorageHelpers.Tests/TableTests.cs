@@ -66,6 +66,10 @@ namespace AzureStorageHelpers.Tests
             await new WidgetStore(tenant).UpdateAndInsertOrMergeEntityAsync(context, new List<WidgetSize> { new WidgetSize(tenant, north.RowKey) { Size = 5 } },
                 new List<BaseTableServiceEntity> { new Widget { Site = "West", Name = "c" } });
             Assert.Equal(5, Query().Lookup(north).TakeOne().Size);
+            var store = new WidgetStore(tenant);
+            await store.UpdateAndInsertOrMergeEntityAsync(context, new List<WidgetSize> { new WidgetSize(tenant, north.RowKey) { Size = 6 } }, new List<BaseTableServiceEntity>());
+            await store.UpdateAndInsertEntityAsync(context, new List<WidgetSize> { new WidgetSize(tenant, north.RowKey) { Size = 7 } }, new List<BaseTableServiceEntity>());
+            Assert.Equal(7, Query().Lookup(north).TakeOne().Size);
             var stale = new WidgetSize(tenant, north.RowKey) { Size = 6 };
             var e = await Assert.ThrowsAsync<AzureStorageException>(() => TableHelper.UpdateAndInsertEntityAsync("widgets", new List<TableServiceEntity> { stale }, new List<TableServiceEntity>(), SetETag(context, stale, "W/\"old\"")));
             Assert.Equal("UpdateConditionNotSatisfied", e.ErrorCodeName);
@@ -81,6 +85,21 @@ namespace AzureStorageHelpers.Tests
             e.ETag = etag;
             context.AttachTo(e);
             return context;
+        }
+
+        [Fact]
+        public async Task PagedQueryComesInPagesOfTheTakeCount()
+        {
+            await Insert(Enumerable.Range(0, 5).Select(i => new Widget { Site = "p", Name = "w" + i }).ToArray());
+            var pages = new List<int>();
+            string token = null;
+            do
+            {
+                await Query().ExecuteAsync(token, 2, (rows, next) => { pages.Add(rows.Count()); token = next; });
+            }
+            while (token != null);
+
+            Assert.Equal(new[] { 2, 2, 1 }, pages);
         }
 
         [Fact]

@@ -51,6 +51,11 @@ namespace LoggerInterface.Tests
             string joined = string.Concat(sink.Messages.ConvertAll(m => m.Substring(m.IndexOf("].....") + 6)));
             Assert.Equal(message, joined);
             Assert.All(sink.Messages, m => Assert.StartsWith("[Message continued with Id: ", m));
+
+            // 9000 characters a chunk less a 79-character prefix: this message ends where the second chunk ends.
+            sink.Messages.Clear();
+            logger.LogInfo(CallInfo.Site(), new string('c', 2 * (9000 - 79)));
+            Assert.Equal(2, sink.Messages.Count);
         }
 
         [Fact]

@@ -24,12 +24,17 @@ public class RcmClientTests : IDisposable
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "data.json"),
             "{'ReprotectAgentSettings':{'SourceMachineIds':['m1'],'ReplicationSettings':{'m1':{}}}}".Replace('\'', '"'));
+        this.url = FreeUrl();
+        this.server = RcmStandIn.Start(new Uri(this.url).Port, Path.Combine(folder, "data.json"), Path.Combine(folder, "out"));
+    }
+
+    private static string FreeUrl()
+    {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        this.url = $"http://127.0.0.1:{port}/";
-        this.server = RcmStandIn.Start(port, Path.Combine(folder, "data.json"), Path.Combine(folder, "out"));
+        return $"http://127.0.0.1:{port}/";
     }
 
     public void Dispose() => this.server.Stop();
@@ -84,6 +89,37 @@ public class RcmClientTests : IDisposable
         sent = ((HttpRequestMessageProperty)agent.Properties[HttpRequestMessageProperty.Name]).Headers;
         Assert.Equal("AadOAuth2", sent["x-ms-authtype"]);
         Assert.Null(sent["x-ms-resource-id"]);
+    }
+
+    [Fact]
+    public void ServerErrorStatusWithRcmErrorBodyFailsTheCallWithoutRetry()
+    {
+        var listener = new HttpListener();
+        string busyUrl = FreeUrl();
+        listener.Prefixes.Add(busyUrl);
+        listener.Start();
+        int calls = 0;
+        listener.BeginGetContext(Answer, null);
+        void Answer(IAsyncResult result)
+        {
+            var context = listener.EndGetContext(result);
+            calls++;
+            var body = System.Text.Encoding.UTF8.GetBytes("{\"ErrorCode\":\"ServiceBusy\",\"Message\":\"busy\",\"IsRetryableError\":false}");
+            context.Response.StatusCode = 503;
+            context.Response.ContentType = "application/json";
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+            listener.BeginGetContext(Answer, null);
+        }
+
+        var creds = new RcmCreds(busyUrl, Aad, new DummyLogger(), null, null, new RetryPolicy(2, TimeSpan.Zero));
+        var error = Assert.Throws<RcmException>(
+            () => creds.RegisterReprotectAgent(new RegisterReprotectAgentInput { Id = "agent-1" }, Context));
+        listener.Close();
+
+        Assert.Equal("ServiceBusy", error.ErrorCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, error.HttpStatusCode);
+        Assert.Equal(1, calls);
     }
 
     [Fact]

@@ -1,9 +1,12 @@
 using LoggerInterface;
 using Microsoft.Identity.Client;
+using Newtonsoft.Json;
 using RcmClientLib;
+using RcmContract;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -136,8 +139,27 @@ namespace ClientLibHelpers
                 return null;
             }
 
+            /// <summary>
+            /// A reply whose status is no success fails the call: with the RcmError of its body as
+            /// RcmException, else as a protocol error.
+            /// </summary>
             public void AfterReceiveReply(ref Message reply, object correlationState)
             {
+                object response;
+                reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out response);
+                var status = (response as HttpResponseMessageProperty)?.StatusCode ?? HttpStatusCode.OK;
+                if ((int)status / 100 == 2)
+                {
+                    return;
+                }
+
+                var rcmError = reply.IsEmpty ? null : JsonConvert.DeserializeObject<RcmError>(RcmClientJsonBehavior.ReadJson(reply));
+                if (rcmError?.ErrorCode == null)
+                {
+                    throw new ProtocolException($"The service answered {(int)status} {status}.");
+                }
+
+                throw new RcmException(rcmError, status);
             }
 
             public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)

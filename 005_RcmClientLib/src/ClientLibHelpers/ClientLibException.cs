@@ -7,6 +7,7 @@ namespace ClientLibHelpers
     /// Failure of a service client: a bad client setting (message only) or an error that the
     /// service answered with (code, causes, action, activity and HTTP status).
     /// </summary>
+    [Serializable]
     public class ClientLibException : Exception
     {
         public ClientLibException(string message)
