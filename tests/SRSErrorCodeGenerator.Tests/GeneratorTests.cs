@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Xml;
 using Xunit;
 
 namespace SRSErrorCodeGenerator.Tests
@@ -10,6 +11,7 @@ namespace SRSErrorCodeGenerator.Tests
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string root = Path.Combine(Path.GetTempPath(), "srs-" + Guid.NewGuid().ToString("N"));
+        private string workingDirectory;
 
         public GeneratorTests()
         {
@@ -26,7 +28,7 @@ namespace SRSErrorCodeGenerator.Tests
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "SRSErrorCodeGenerator.exe") + "\" " + string.Join(" ", args))
             {
-                UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = this.root
+                UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = this.workingDirectory ?? this.root
             };
             psi.EnvironmentVariables["BUILD_COREXT"] = "1";
             psi.EnvironmentVariables["ROOT"] = this.root;
@@ -67,8 +69,15 @@ namespace SRSErrorCodeGenerator.Tests
         [Fact]
         public void SrsErrorHandlingWritesSrsFilesAllDraTagsAndSrsMetrics()
         {
+            Edit("Service/RcmErrorHandling/Errors/Errors.xml", "<Code>1002</Code>", "<Title>Disk full</Title><Code>1002</Code>");
             Run(0, "/srserrorhandling");
             Assert.Contains("<EnumName>DiskFull</EnumName>", Out("errors/Errors.xml"));
+            Assert.Contains("<Title>Disk full</Title>", Out("errors/Errors.xml"));
+            Assert.Contains("<Code>1002</Code>", Out("errors/Errors.xml"));
+            var settings = new XmlReaderSettings { ValidationType = ValidationType.Schema };
+            settings.Schemas.Add(null, Path.Combine(Bin, "Schema/SRSErrors.xsd"));
+            using (XmlReader reader = XmlReader.Create(Path.Combine(this.root, "out/errors/Errors.xml"), settings))
+                while (reader.Read()) { }
             Assert.Contains("Error_1002_Summary", Out("errors/SrsErrors.resx"));
             Assert.Contains("public partial class SrsException : System.Exception", Out("errors/SrsException.cs"));
             Assert.Contains("{\"AgentNotReachable\", \"AGT1001\"}", Out("errors/DraErrorTags.cs"));
@@ -85,6 +94,21 @@ namespace SRSErrorCodeGenerator.Tests
             Run(0, mode);
             Assert.Contains("public enum " + component + "ErrorCode", Out("errors/" + component + "ErrorCode.cs"));
             Assert.Single(Directory.GetFiles(Path.Combine(this.root, "out/errors")));
+        }
+
+        [Fact]
+        public void VMwareModeReadsComponentsBesideTheWorkingFolder()
+        {
+            this.workingDirectory = Src("VMware/VMware.Interfaces");
+            Run(0, "/inmagevmware");
+            Assert.Contains("public static VMwareClientException DiskFull(string DiskName)", Out("errors/VMwareClientException.cs"));
+        }
+
+        [Fact]
+        public void MetricsModeWritesTheMetricsComponentFromComponentsXmlLocation()
+        {
+            Run(0, "/metrics", "/-", "/componentsXmlLocation:" + Src("Metrics"));
+            Assert.Contains("namespace Example.Metrics", Out("metrics/Metrics.cs"));
         }
 
         [Fact]
