@@ -294,10 +294,10 @@ namespace AzureStorageHelpers
                 }
 
                 // Maps CopyStatus onto CopyBlobStatus by name, ignoring case. A name with no match
-                // leaves the enum default, and a library Invalid status would not match either.
+                // leaves the enum default, Invalid.
                 Enum.TryParse(copyStatus.ToString(), true, out copyBlobStatus);
-                // Unknown is turned into Success, so this method reports only Pending, Success,
-                // Failed, Aborted or any other name both enums share.
+                // Invalid is turned into Success, so this method reports only Pending, Success,
+                // Failed or Aborted.
                 if (copyBlobStatus == CopyBlobStatus.Invalid)
                 {
                     copyBlobStatus = CopyBlobStatus.Success;

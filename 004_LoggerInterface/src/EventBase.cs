@@ -63,8 +63,15 @@ public abstract class EventBase
     public void SetLogContextInformation(ILogContext logContext)
     {
         Trace.CorrelationManager.ActivityId = logContext.ActivityId;
-        try { EventSource.SetCurrentThreadActivityId(logContext.ActivityId); }
-        catch (System.NotImplementedException) { } // Mono's EventSource keeps no thread activity id.
+        try
+        {
+            EventSource.SetCurrentThreadActivityId(logContext.ActivityId);
+        }
+        catch (System.NotImplementedException)
+        {
+            // Mono's EventSource keeps no thread activity id.
+        }
+
         // Values already set on the event win; the context only fills nulls.
         this.ServiceActivityId = this.ServiceActivityId ?? logContext.ServiceActivityId;
         this.SRSActivityId = this.SRSActivityId ?? logContext.SrsActivityId;

@@ -197,7 +197,6 @@ namespace RcmServer
             }
         }
 
-        /// <summary>The error body is an RcmError in JSON.</summary>
         /// <summary>
         /// True when a served drain action of the request's replication pair holds another session.
         /// </summary>
@@ -207,6 +206,7 @@ namespace RcmServer
                 .Any(payload => (string)payload["ReplicationPairId"] == (string)input["ReplicationPairId"]
                     && (string)payload["ReplicationSessionId"] != (string)input["ReplicationSessionId"]);
 
+        /// <summary>The error body is an RcmError in JSON.</summary>
         private void Error(HttpListenerContext context, int status, string errorCode, string message)
         {
             this.Reply(context, status, new JObject

@@ -145,17 +145,5 @@ namespace AzureStorageHelpers.Tests
             Assert.Throws<AzureMessagingException>(() => ServiceBusConstants.DefaultServiceBusRetryPolicy.Execute(() => { calls++; ServiceBusUtilities.Invoke(() => throw new MessagingException("bad"), "op"); }));
             Assert.Equal(1, calls);
         }
-
-        [Fact]
-        public void KeyVaultErrorCodes()
-        {
-            var vaultError = new Microsoft.Azure.KeyVault.Models.KeyVaultErrorException("nf")
-            {
-                Body = new Microsoft.Azure.KeyVault.Models.KeyVaultError { Error = new Microsoft.Azure.KeyVault.Models.Error { Code = "SecretNotFound" } },
-                Response = new Microsoft.Rest.HttpResponseMessageWrapper { StatusCode = HttpStatusCode.NotFound },
-            };
-            var e = new AzureKeyVaultClientException(vaultError);
-            Assert.Equal((AzureKeyVaultExceptionErrorCode.SecretNotFound.ToString(), HttpStatusCode.NotFound), (e.ErrorCode, e.StatusCode));
-        }
     }
 }

@@ -15,14 +15,17 @@ public class DrainJobTests
     private const string Container = "http://127.0.0.1:10000/account1/logs-disk-1?sv=stub";
 
     /// <summary>
-    /// Puts a differential file into the log container as the source agent would.
+    /// Puts a differential file into the log container as the source agent would, as a page blob.
     /// </summary>
     public static void PutDifferential(string name, byte[] bytes)
     {
         var container = new CloudBlobContainer(new Uri(Container));
         container.CreateIfNotExists();
-        var blob = container.GetBlockBlobReference(name);
-        blob.UploadFromByteArray(bytes, 0, bytes.Length);
+        var blob = container.GetPageBlobReference(name);
+        var pages = new byte[(bytes.Length + 511) / 512 * 512];
+        bytes.CopyTo(pages, 0);
+        blob.Create(pages.Length);
+        blob.WritePages(new MemoryStream(pages), 0);
         blob.Metadata["ProcessingState"] = "Completed";
         blob.Metadata["PayloadSize"] = bytes.Length.ToString();
         blob.SetMetadata();

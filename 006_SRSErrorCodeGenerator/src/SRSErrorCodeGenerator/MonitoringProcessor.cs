@@ -344,8 +344,8 @@ namespace SRSErrorCodeGenerator
             {
                 SRSCodeGeneratorFormatters.MonitoringCopyright.ForEach(sw.WriteLine);
                 var monitoringNamespaceStart = SRSCodeGeneratorFormatters.MonitoringNamespaceStart.ToList();
-                // The formatter list's first line is overwritten in place; if the list is shared,
-                // a second call would format an already formatted line.
+                // The first line of a copy of the shared formatter list takes the namespace, so the
+                // shared list stays unformatted for the next component.
                 monitoringNamespaceStart[0] = string.Format(monitoringNamespaceStart[0], component.Namespace);
                 monitoringNamespaceStart.ForEach(sw.WriteLine);
 

@@ -105,8 +105,6 @@ namespace RcmReprotectAgent.Service
         /// </summary>
         public TimeSpan ProcessRunInterval => TimeSpan.FromMinutes(5);
 
-        public int MaxConcurrentProcesses => 8;
-
         public TimeSpan MinWaitTimeBetweenPeriodicReportingOfVmHealth => TimeSpan.FromMinutes(5);
 
         public TimeSpan RpoWarningThreshold => TimeSpan.FromMinutes(30);

@@ -29,10 +29,6 @@ namespace RcmAgentCommonLib.Service
 
         public abstract string Identifier { get; }
 
-        public bool IsRunning => this.task != null && !this.task.IsCompleted;
-
-        public bool IsWorkCompleted => this.IsWorkCompletedInternal;
-
         /// <summary>
         /// When the task last showed that its run is making progress.
         /// </summary>

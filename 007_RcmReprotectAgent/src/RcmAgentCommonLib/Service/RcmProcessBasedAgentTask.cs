@@ -13,11 +13,6 @@ namespace RcmAgentCommonLib.Service
         /// How long after a task's program ends the task runs it again.
         /// </summary>
         TimeSpan ProcessRunInterval { get; }
-
-        /// <summary>
-        /// How many programs of the agent's tasks run at once.
-        /// </summary>
-        int MaxConcurrentProcesses { get; }
     }
 
     /// <summary>
@@ -76,13 +71,7 @@ namespace RcmAgentCommonLib.Service
             startInfo.UseShellExecute = false;
 
             this.LoggerInstance.LogInfo($"Starting '{startInfo.FileName} {startInfo.Arguments}' for '{this.Identifier}'.");
-            Process started = this.processes.Start(this.ProcessIdentifier, startInfo, this.tunables.MaxConcurrentProcesses);
-            if (started == null)
-            {
-                this.LoggerInstance.LogWarning($"'{this.Identifier}' waits: {this.tunables.MaxConcurrentProcesses} programs already run.");
-                return;
-            }
-
+            Process started = this.processes.Start(this.ProcessIdentifier, startInfo);
             using (this.process = started)
             {
                 started.WaitForExit();

@@ -83,7 +83,7 @@ namespace RcmAgentCommonLib.Storage
 
             var logFiles = new List<IChangeLogFile>();
             var unexpectedFiles = new List<IFile>();
-            foreach (CloudBlob blob in segment.Results.OfType<CloudBlob>())
+            foreach (CloudPageBlob blob in segment.Results.OfType<CloudPageBlob>())
             {
                 string state, size;
                 ulong payloadSize;

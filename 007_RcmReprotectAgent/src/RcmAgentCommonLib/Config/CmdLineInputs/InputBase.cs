@@ -64,8 +64,5 @@ namespace RcmAgentCommonLib.Config.CmdLineInputs
         /// </summary>
         [Optional]
         public string ProxyAddress { get; set; }
-
-        [Optional]
-        public string BypassList { get; set; }
     }
 }

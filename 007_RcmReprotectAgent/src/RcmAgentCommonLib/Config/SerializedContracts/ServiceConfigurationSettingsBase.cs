@@ -74,8 +74,6 @@ namespace RcmAgentCommonLib.Config.SerializedContracts
     public class WebProxySettings
     {
         [DataMember] public string ProxyAddress { get; set; }
-
-        [DataMember] public string BypassList { get; set; }
     }
 
     /// <summary>

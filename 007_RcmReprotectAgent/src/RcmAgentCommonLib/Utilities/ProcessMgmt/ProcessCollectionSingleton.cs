@@ -4,8 +4,7 @@ namespace RcmAgentCommonLib.Utilities.ProcessMgmt
     using System.Diagnostics;
 
     /// <summary>
-    /// The programs that the agent's tasks run, by the moniker of each task. It bounds how many run
-    /// at once: a program past the bound is not started.
+    /// The programs that the agent's tasks run, by the moniker of each task.
     /// </summary>
     public sealed class ProcessCollectionSingleton
     {
@@ -18,17 +17,12 @@ namespace RcmAgentCommonLib.Utilities.ProcessMgmt
         }
 
         /// <summary>
-        /// Starts the program under the moniker; null when maxProcesses programs already run.
+        /// Starts the program under the moniker.
         /// </summary>
-        public Process Start(string moniker, ProcessStartInfo startInfo, int maxProcesses)
+        public Process Start(string moniker, ProcessStartInfo startInfo)
         {
             lock (this.processes)
             {
-                if (this.processes.Count >= maxProcesses)
-                {
-                    return null;
-                }
-
                 Process process = Process.Start(startInfo);
                 this.processes.Add(moniker, process);
                 return process;
