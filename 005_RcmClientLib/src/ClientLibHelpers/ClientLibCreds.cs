@@ -1,8 +1,6 @@
 using LoggerInterface;
 using Microsoft.Identity.Client;
-using Newtonsoft.Json;
 using RcmClientLib;
-using RcmContract;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -153,13 +151,13 @@ namespace ClientLibHelpers
                     return;
                 }
 
-                var rcmError = reply.IsEmpty ? null : JsonConvert.DeserializeObject<RcmError>(RcmClientJsonBehavior.ReadJson(reply));
-                if (rcmError?.ErrorCode == null)
+                RcmException error = reply.IsEmpty ? null : RcmClientHelper.ToRcmException(RcmClientJsonBehavior.ReadJson(reply), status);
+                if (error == null)
                 {
                     throw new ProtocolException($"The service answered {(int)status} {status}.");
                 }
 
-                throw new RcmException(rcmError, status);
+                throw error;
             }
 
             public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)

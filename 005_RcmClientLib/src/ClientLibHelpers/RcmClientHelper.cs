@@ -85,12 +85,20 @@ namespace ClientLibHelpers
 
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
-                    var rcmError = JsonConvert.DeserializeObject<RcmError>(reader.ReadToEnd());
-                    return rcmError?.ErrorCode == null ? null : new RcmException(rcmError, response.StatusCode, exception);
+                    return ToRcmException(reader.ReadToEnd(), response.StatusCode, exception);
                 }
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// The RcmError of an error answer's body as RcmException; null when the body holds none.
+        /// </summary>
+        internal static RcmException ToRcmException(string body, HttpStatusCode status, Exception innerException = null)
+        {
+            var rcmError = JsonConvert.DeserializeObject<RcmError>(body);
+            return rcmError?.ErrorCode == null ? null : new RcmException(rcmError, status, innerException);
         }
     }
 }
