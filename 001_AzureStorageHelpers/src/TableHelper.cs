@@ -98,21 +98,14 @@ namespace AzureStorageHelpers
         }
 
         /// <summary>
-        /// Reads every segment; entities read are tracked by the context when one is given.
+        /// Reads every matching row, at most the query's take count; entities read are tracked by the context when one is given.
         /// </summary>
         public IEnumerable<T> ExecuteQuery<T>(IQueryable<T> query, AzureTableStorageContext context = null)
         {
             var results = new List<T>();
-            TableContinuationToken token = null;
             try
             {
-                do
-                {
-                    var segment = query.AsTableQuery().ExecuteSegmented(token, null, StorageHelperExtensions.GetOperationContext());
-                    results.AddRange(segment.Results);
-                    token = segment.ContinuationToken;
-                }
-                while (token != null);
+                results.AddRange(query.AsTableQuery().Execute(null, StorageHelperExtensions.GetOperationContext()));
             }
             catch (StorageException se)
             {

@@ -88,9 +88,11 @@ namespace AzureStorageHelpers.Tests
         }
 
         [Fact]
-        public async Task PagedQueryComesInPagesOfTheTakeCount()
+        public async Task TakeCountBoundsQueriesAndPages()
         {
             await Insert(Enumerable.Range(0, 5).Select(i => new Widget { Site = "p", Name = "w" + i }).ToArray());
+            Assert.StartsWith("w", Query().TakeOne().Name);
+            Assert.Equal(3, Query().Take(3).Count());
             var pages = new List<int>();
             string token = null;
             do
