@@ -146,8 +146,20 @@ namespace AzureStorageHelpers
                             // away.
                             Thread.Sleep(TimeSpan.FromSeconds(LeaseRenewalInterval));
                             AzureStorageHelperLibrary.Trace.LogWarning(CallInfo.Site(), "Blob lease not released, before renew lease.");
-                            this.blob.RenewLease(this.leaseId);
-                            AzureStorageHelperLibrary.Trace.LogWarning(CallInfo.Site(), "Blob lease not released, after renew lease.");
+                            try
+                            {
+                                this.blob.RenewLease(this.leaseId);
+                                AzureStorageHelperLibrary.Trace.LogWarning(CallInfo.Site(), "Blob lease not released, after renew lease.");
+                            }
+                            catch (ThreadAbortException)
+                            {
+                                throw;
+                            }
+                            catch (Exception ex)
+                            {
+                                // A failed renewal is logged and tried again on the next pass.
+                                AzureStorageHelperLibrary.Trace.LogError(CallInfo.Site(), "Failed to renew blob lease: {0}", ex);
+                            }
                         }
                     });
 
