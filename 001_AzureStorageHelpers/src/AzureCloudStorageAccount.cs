@@ -24,11 +24,11 @@ namespace AzureStorageHelpers
         public AzureCloudStorageAccount(StorageCredentials storageCredentials, Uri blobEndpoint, Uri queueEndpoint,  Uri tableEndpoint, Uri fileEndpoint)
             : this(new CloudStorageAccount(storageCredentials, blobEndpoint, queueEndpoint, tableEndpoint, fileEndpoint))
         {
-            // A key-based account has no account name in its credentials, so the name is taken
+            // If the credentials carry no account name, the name is taken
             // from the first label of the first endpoint host that is present. For example,
             // "myacct.blob.core.windows.net" gives "myacct".
             var endpoint = SclCloudStorageAccount.BlobEndpoint ?? SclCloudStorageAccount.QueueEndpoint ?? SclCloudStorageAccount.TableEndpoint;
-            this.StorageAccountName = endpoint?.Host.Split('.')?.FirstOrDefault();
+            this.StorageAccountName = string.IsNullOrEmpty(this.StorageAccountName) ? endpoint?.Host.Split('.')?.FirstOrDefault() : this.StorageAccountName;
         }
 
         /// <summary>
@@ -192,9 +192,8 @@ namespace AzureStorageHelpers
             }
             else if (this.usesSasToken)
             {
-                // AccountName prefers the credential name and falls back to StorageAccountName,
-                // which the SAS constructor always sets.
-                return "sas://AccountName=" + this.AccountName + ";" + this.SclCloudStorageAccount.ToString(exportSecrets: true);
+                // StorageAccountName and the endpoint suffix are always set by the SAS constructor.
+                return SasPrefix + "DefaultEndpointsProtocol=https;AccountName=" + this.StorageAccountName + ";EndpointSuffix=" + this.endPointSuffix + ";SharedAccessSignature=" + this.Credentials.SASToken;
             }
 
             return this.SclCloudStorageAccount.ToString(exportSecrets: true);

@@ -152,6 +152,8 @@ namespace AzureStorageHelpers.Tests
             var account = AzureCloudStorageAccount.FromConnectionString("dsms://https://dsms.test/storageaccounts/dsmsacct/key1;core.windows.net");
             Assert.Equal(("dsmsacct", "https://dsmsacct.blob.core.windows.net/"), (account.StorageAccountName, account.BlobEndpoint.ToString()));
             Assert.StartsWith("dsms://", account.ToConnectionString());
+            var sas = AzureCloudStorageAccount.FromConnectionString(new AzureCloudStorageAccount("sasacct", "sv=1&sig=x", "core.windows.net").ToConnectionString());
+            Assert.Equal(("sasacct", "https://sasacct.blob.core.windows.net/"), (sas.StorageAccountName, sas.BlobEndpoint.ToString()));
             Assert.Equal("s3cret", DsmsHelper.DsmsSecretProvider.Instance.GetSecret("https://dsms.test/adhocsecrets/pw"));
             Assert.Equal("DefaultEndpointsProtocol=https;AccountName=dsmsacct;AccountKey=a2V5;EndpointSuffix=core.windows.net",
                 DsmsHelper.DsmsSecretProvider.Instance.GetStorageAccountSecret(new Uri("https://dsms.test/storageaccounts/dsmsacct/key1"), "core.windows.net"));
