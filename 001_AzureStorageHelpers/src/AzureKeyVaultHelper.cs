@@ -382,11 +382,11 @@ namespace AzureStorageHelpers
 
         private async Task<T> PerformKeyVaultOperationAsync<T>(Func<Task<T>> keyVaultOperation, string operationName)
         {
-            return await this.retryPolicy.Execute(async (ctx) =>
+            return await Task.Run(() => this.retryPolicy.Execute((ctx) =>
             {
                 try
                 {
-                    return await keyVaultOperation();
+                    return keyVaultOperation().GetAwaiter().GetResult();
                 }
                 catch (Exception exp)
                 {
@@ -407,7 +407,7 @@ namespace AzureStorageHelpers
 
                     throw;
                 }
-            }, new Context(operationName));
+            }, new Context(operationName))).ConfigureAwait(false);
         }
     }
 }
