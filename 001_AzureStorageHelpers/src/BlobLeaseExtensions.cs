@@ -353,7 +353,15 @@ namespace AzureStorageHelpers
                                 // The idea is to renew the lease periodically before it expires.
                                 System.Threading.Thread.Sleep(TimeSpan.FromSeconds(LeaseRenewalInterval));
                                 Trace.LogWarning(CallInfo.Site(), "Blob lease not released, before renew lease");
-                                blob.RenewLease(LeaseId);
+                                try
+                                {
+                                    blob.RenewLease(LeaseId);
+                                }
+                                catch (AzureStorageException e)
+                                {
+                                    Trace.LogError(CallInfo.Site(), "Failed to renew blob lease, renewal stopped. Message: {0}", e.Message);
+                                    return;
+                                }
                                 Trace.LogWarning(CallInfo.Site(), "Blob lease not released, after renew lease");
                             }
                         });
