@@ -102,7 +102,7 @@ namespace AzureStorageHelpers
             // Peek returns null only when no message is visible; messages that are locked or
             // scheduled may not be seen.
             return Invoke(
-                () => this.QueueClient.Peek() == null,
+                () => this.QueueClient.Peek(0) == null,
                 CallInfo.Site().MethodName);
         }
 

@@ -103,7 +103,7 @@ namespace AzureStorageHelpers
             // A null peek means no visible message; locked or deferred messages may not be
             // counted.
             return Invoke(
-                () => this.SubClient.Peek() == null,
+                () => this.SubClient.Peek(0) == null,
                 CallInfo.Site().MethodName);
         }
     }

@@ -145,7 +145,17 @@ namespace Microsoft.ServiceBus.Messaging
 
         public Task<IEnumerable<BrokeredMessage>> ReceiveBatchAsync(int messageCount, TimeSpan serverWaitTime) => Task.Run(() => ReceiveBatch(messageCount, serverWaitTime));
 
-        public BrokeredMessage Peek() => Wrap(Entity.Peek(1).FirstOrDefault());
+        private long lastPeekedSequenceNumber = -1;
+
+        /// <summary>Browses without locking: each Peek reads the message after the one peeked last; Peek(n) starts at sequence number n.</summary>
+        public BrokeredMessage Peek() => Peek(lastPeekedSequenceNumber + 1);
+
+        public BrokeredMessage Peek(long fromSequenceNumber)
+        {
+            var m = Wrap(Entity.Peek(1, fromSequenceNumber).FirstOrDefault());
+            if (m != null) lastPeekedSequenceNumber = m.SequenceNumber;
+            return m;
+        }
 
         public void OnMessage(Action<BrokeredMessage> callback) => OnMessage(callback, new OnMessageOptions());
 

@@ -38,6 +38,8 @@ namespace AzureStorageHelpers.Tests
             ns.CreateQueue(name);
             var queue = new ServiceBusQueueHelper(Bus.Conn, name);
             queue.Send("hello", messageId: "m1");
+            Assert.False(queue.IsQueueEmpty());
+            Assert.False(queue.IsQueueEmpty());
             var m = queue.Receive(Bus.Short);
             Assert.Equal(("hello", "m1", 1), (m.Content, m.Id, m.DeliveryCount));
             queue.Resend(m);
