@@ -10,9 +10,10 @@ namespace AzureStorageHelpers
     /// Reads messages from a dead-letter path and hands back AzureServiceBusMessage copies, so
     /// callers never hold a BrokeredMessage.
     /// </summary>
-    public class DeadLetterQueueHelper
+    public class DeadLetterQueueHelper : IDisposable
     {
         private MessageReceiver messageReceiver;
+        private MessagingFactory messagingFactory;
         private readonly TimeSpan defaultServerWaitTime = TimeSpan.FromSeconds(10);
 
         public DeadLetterQueueHelper(string connectionString, string deadLetterPath, bool usePeekLockMode, bool useAmqp)
@@ -21,7 +22,7 @@ namespace AzureStorageHelpers
             // already carry a TransportType entry.
             if (useAmqp) { connectionString += ";TransportType=Amqp"; }
 
-            var factory = MessagingFactory.CreateFromConnectionString(connectionString);
+            var factory = this.messagingFactory = MessagingFactory.CreateFromConnectionString(connectionString);
             // In PeekLock mode messages stay on the queue until settled; ReceiveAndDelete removes
             // them as soon as they are received.
             var receiveMode = usePeekLockMode ? ReceiveMode.PeekLock : ReceiveMode.ReceiveAndDelete;
@@ -101,6 +102,12 @@ namespace AzureStorageHelpers
 
             // Returns an empty list, never null, when nothing was received.
             return messages;
+        }
+
+        public void Dispose()
+        {
+            this.messageReceiver?.Close();
+            this.messagingFactory?.Close();
         }
     }
 }

@@ -227,6 +227,9 @@ namespace Microsoft.ServiceBus.Messaging
         }
 
         internal void Send(BrokeredMessage message) => Entity.Transacted(() => Entity.Send(message.TakeForSend()));
+
+        /// <summary>The stand-in's receiver holds no connection of its own, so closing it releases nothing.</summary>
+        public void Close() { }
     }
 
     public class QueueClient : MessageReceiver
