@@ -79,9 +79,9 @@ namespace AzureStorageHelpers
             foreach (var entity in this.tableHelper.ExecuteQuery(query))
             {
                 // The query above already excludes rows whose status is Complete, so this test
-                // only matches rows whose status the service returned differently from the filter.
+                // re-checks that the row is not yet marked Complete.
                 // Failures are logged per entity and do not stop the loop.
-                if (entity.CleanupActivityStatus == CleanupActivityStatus.Complete.ToString())
+                if (entity.CleanupActivityStatus != CleanupActivityStatus.Complete.ToString())
                 {
                     try
                     {
@@ -327,12 +327,12 @@ namespace AzureStorageHelpers
             else
             {
                 // Each added filter is joined with AND onto the existing body, reusing the first
-                // lambda's parameter. The new clause's own parameter is dropped, so its body must
-                // refer to an equal parameter for the merged tree to resolve.
+                // lambda's parameter. The new clause's own parameter is replaced by that one in
+                // its body so the merged tree resolves.
                 var merged = Expression.Lambda<Func<TEntity, bool>>(
                     Expression.AndAlso(
                         this.whereClause.Body,
-                        whereClause.Body),
+                        new ParameterReplacer(whereClause.Parameters[0], this.whereClause.Parameters[0]).Visit(whereClause.Body)),
                     this.whereClause.Parameters[0]);
                 this.whereClause = merged;
             }
@@ -366,6 +366,23 @@ namespace AzureStorageHelpers
                     callback(result.Any());
                     return true;
                 });
+        }
+
+        private class ParameterReplacer : ExpressionVisitor
+        {
+            private readonly ParameterExpression from;
+            private readonly ParameterExpression to;
+
+            public ParameterReplacer(ParameterExpression from, ParameterExpression to)
+            {
+                this.from = from;
+                this.to = to;
+            }
+
+            protected override Expression VisitParameter(ParameterExpression node)
+            {
+                return node == this.from ? this.to : base.VisitParameter(node);
+            }
         }
 
         private IQueryable<TEntity> QueryCleanupEntities(TimeSpan notModifiedSince)

@@ -62,6 +62,7 @@ namespace AzureStorageHelpers.Tests
             var north = Query().Where(new WidgetsAtSite { Site = "NORTH" }).Execute(out var context).Single();
             Assert.Equal(("Widget_north_a-1", 1), (north.RowKey, north.Size));
             Assert.Equal("b", Query().Where(w => w.Size > 1).TakeOne().Name);
+            Assert.Equal("a/1", Query().Where(w => w.Size > 0).Where(w => w.Size < 2).TakeOne().Name);
 
             await new WidgetStore(tenant).UpdateAndInsertOrMergeEntityAsync(context, new List<WidgetSize> { new WidgetSize(tenant, north.RowKey) { Size = 5 } },
                 new List<BaseTableServiceEntity> { new Widget { Site = "West", Name = "c" } });
@@ -75,6 +76,9 @@ namespace AzureStorageHelpers.Tests
             Assert.Equal("UpdateConditionNotSatisfied", e.ErrorCodeName);
             await Assert.ThrowsAsync<AzureStorageException>(() => Insert(new Widget { Site = "east", Name = "d" }, new Widget { Site = "north", Name = "a/1" }));
             Assert.Equal(3, Query().GetCount());
+            // A negative span puts the cut-off in the future, so every row counts as not modified since.
+            Query().CleanupAzureStorage(TimeSpan.FromMinutes(-1));
+            Assert.Equal("Complete", Query().Lookup(north).TakeOne().CleanupActivityStatus);
 
             context.GetTable("widgets").Execute(Microsoft.WindowsAzure.Storage.Table.TableOperation.Delete(Query().Lookup(north).TakeOne()));
             Assert.Null(Query().Lookup(north).TakeOne());
