@@ -38,7 +38,7 @@ namespace AzureStorageHelpers
             IEnumerable<CloudQueue> queues = null;
             try
             {
-                queues = client.ListQueues(queueNamePrefix, QueueListingDetails.None, null, StorageHelperExtensions.GetOperationContext());
+                queues = client.ListQueues(queueNamePrefix, QueueListingDetails.None, null, StorageHelperExtensions.GetOperationContext()).ToList();
             }
             catch(StorageException e)
             {
