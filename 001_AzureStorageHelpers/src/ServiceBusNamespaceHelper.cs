@@ -342,7 +342,10 @@ namespace AzureStorageHelpers
             try
             {
                 var q = namespaceMgr.GetQueue(queueName);
-                q.Authorization.TryGetSharedAccessAuthorizationRule(policyName, out var policy);
+                if (!q.Authorization.TryGetSharedAccessAuthorizationRule(policyName, out var policy))
+                {
+                    throw new MessagingEntityNotFoundException($"Queue '{queueName}' doesn't have authorization rule '{policyName}' configured.");
+                }
                 // Returns a connection string that embeds the policy's primary key, not a
                 // time-limited signature.
                 return GetSasToken(queueName, policy);

@@ -97,6 +97,7 @@ namespace AzureStorageHelpers.Tests
             Assert.Equal((TimeSpan.FromSeconds(20), 3), (d.LockDuration, d.MaxDeliveryCount));
             Assert.StartsWith("SharedAccessSignature sr=", ns.GetQueueSasUri(name, ServiceBusConstants.PolicyNames.SendPolicy, TimeSpan.FromHours(1)));
             Assert.Null(ns.GetQueueSasUri(name, "NoSuchPolicy", TimeSpan.FromHours(1)));
+            Assert.Throws<AzureMessagingException>(() => ns.GetQueueSasToken(name, "NoSuchPolicy"));
             ns.DeleteQueue(name);
             ns.DeleteQueue(name);
             Assert.False(ns.QueueExists(name));
