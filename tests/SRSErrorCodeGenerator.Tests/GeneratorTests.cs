@@ -114,8 +114,11 @@ namespace SRSErrorCodeGenerator.Tests
         [Fact]
         public void EventsModeWritesEventClasses()
         {
+            Edit("Service/RcmLogger/Events/Events.xml", "<Message>Job failed.</Message>", @"<Message>Job ""x"" failed in C:\jobs.</Message>");
             Run(0, "/events", "/RcmService");
             Assert.Contains("public static RcmEvent JobStarted(string JobId, int RetryAttempt)", Out("events/RcmEvents.cs"));
+            Assert.Contains(@"(@""Job """"x"""" failed in C:\jobs."",", Out("events/RcmEvents.cs"));
+            Assert.Contains(@"= ""Job \""x\"" failed in C:\\jobs. "";", Out("events/RcmEvents.cs"));
         }
 
         [Fact]

@@ -198,7 +198,7 @@ namespace SRSErrorCodeGenerator
                 writer.WriteLine(linePrefix + "        collection.Add(" + eventEnumName + ".{0}, new " + eventInfoClassName + "(@\"{1}\", TraceEventType.{2}, " + msgFormatClassName + ".{3}MsgFormat));", new object[]
                 {
                     srsEvent.Name,
-                    srsEvent.Message,
+                    srsEvent.Message.Replace("\"", "\"\""),
                     srsEvent.EventLogLevel,
                     srsEvent.Name
                 });
@@ -238,7 +238,7 @@ namespace SRSErrorCodeGenerator
                     sb.AppendFormat("{0}", nameValArgFormat);
                 }
 
-                writer.WriteLine(linePrefix + "    public static readonly string {0}MsgFormat = \"{1}\";", srsEvent.Name, sb.ToString());
+                writer.WriteLine(linePrefix + "    public static readonly string {0}MsgFormat = \"{1}\";", srsEvent.Name, sb.ToString().Replace("\\", "\\\\").Replace("\"", "\\\""));
             }
             );
             writer.WriteLine(linePrefix + "}");
