@@ -48,11 +48,12 @@ public class DrainJobTests
 
     /// <summary>
     /// Configures and registers the agent with a fresh RCM stand-in, runs the drain job on the
-    /// given files until the container is empty (or ten seconds pass), then unregisters.
+    /// given files (and a page blob without metadata, when one is named) until the container is
+    /// empty (or ten seconds pass), then unregisters.
     /// </summary>
-    private static byte[] Drain(params (ulong Offset, byte[] Data)[] files) => Drain(Settings(), files);
+    private static byte[] Drain(params (ulong Offset, byte[] Data)[] files) => Drain(Settings(), null, files);
 
-    private static byte[] Drain(ReprotectAgentSettings settings, params (ulong Offset, byte[] Data)[] files)
+    private static byte[] Drain(ReprotectAgentSettings settings, string blobWithoutMetadata, params (ulong Offset, byte[] Data)[] files)
     {
         Directory.CreateDirectory(Path.Combine(Root, "disks"));
         foreach (string folder in new[] { Path.Combine(Root, "agent", "ReplicationState"), ContainerFolder })
@@ -66,6 +67,10 @@ public class DrainJobTests
         string image = Path.Combine(Root, "disks", "disk-1");
         File.WriteAllBytes(image, new byte[1 << 20]);
         PutDifferentials(files);
+        if (blobWithoutMetadata != null)
+        {
+            new CloudBlobContainer(new Uri(Container)).GetPageBlobReference(blobWithoutMetadata).Create(512);
+        }
 
         var (server, url) = StartRcm(Data("rcmdata.json"));
         try
@@ -100,7 +105,7 @@ public class DrainJobTests
         var first = Enumerable.Repeat((byte)1, 1024).ToArray();
         var second = Enumerable.Repeat((byte)2, 512).ToArray();
 
-        var bytes = Drain((4096, first), (4608, second));
+        var bytes = Drain(Settings(), "stray", (4096, first), (4608, second));
 
         Assert.Equal(first.Take(512), bytes.Skip(4096).Take(512));
         Assert.Equal(second, bytes.Skip(4608).Take(512));
@@ -143,7 +148,7 @@ public class DrainJobTests
         payload.TransportSettings.SasUriExpirationTime = DateTime.UtcNow.AddMinutes(30).Ticks;
         action.InputPayload = RcmDataContractUtils.JsonSerialize(payload);
 
-        Drain(settings, (0, new byte[512]));
+        Drain(settings, null, (0, new byte[512]));
 
         Assert.Single(File.ReadAllLines(Path.Combine(RcmOut, "AzureToOnPremRenewReprotectAgentDiffSyncLogCtrSasUri.jsonl")));
     }

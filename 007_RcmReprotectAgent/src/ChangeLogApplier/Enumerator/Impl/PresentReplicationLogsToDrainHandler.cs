@@ -161,9 +161,8 @@ namespace RcmReprotectAgent.ChangeLogApplier.Enumerator.Impl
         /// </summary>
         private void CleanupUnexpectedFiles(List<IFile> filesForCleanup)
         {
-            // Take(Count - 1) leaves the last collected file in place; with an empty list Take(-1)
-            // yields nothing.
-            foreach (var blobFile in filesForCleanup.Take(filesForCleanup.Count - 1).ToList())
+            // Every collected file is visited; with an empty list the loop does nothing.
+            foreach (var blobFile in filesForCleanup.ToList())
             {
                 // A failed delete is logged and the loop moves on, so one bad file does not stop
                 // the rest.
