@@ -241,6 +241,8 @@ namespace RcmReprotectAgent.ErrorHandling
             this.MessageParameters = new Dictionary<string, string>();
 
             this.Data.Add("ErrorCode", this.ErrorCode);
+
+            this.ErrorTags = new Dictionary<string, string>(ErrorCodeToTagsDict[this.ErrorCode]);
         }
 
         public RcmReprotectAgentErrorCode ErrorCode { get; private set; }
