@@ -49,6 +49,9 @@ public class SyncAndHealthTests : IDisposable
     {
         string marker = ReplicationStatePathUtils.GetResyncRequiredFilePath("machine-1", "disk-1", Configurator.Instance.GetReplicationStateRootFolderPath(), "pair-1");
         File.WriteAllText(marker, string.Empty);
+        new SyncActionHandler(new RcmActionSignature("machine-1_disk-1_ReprotectSync", "ReprotectSync", "machine-1", "disk-1"), ServiceSettings.Instance.GetSettings())
+            .RefreshSettings(ServiceSettings.Instance.GetSettings());
+        Assert.True(File.Exists(marker));
         string record = Path.Combine(SyncOut, "DataProtectionSyncRcm.jsonl");
         File.Delete(record);
 

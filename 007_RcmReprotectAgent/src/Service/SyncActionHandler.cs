@@ -286,6 +286,12 @@ namespace RcmReprotectAgent.Service
         /// </summary>
         protected sealed override void PrepareInputs()
         {
+            // The marker is cleared only when the process is about to start, not on a settings refresh.
+            lock (agentSettingsLockObject)
+            {
+                ResetResyncRequired();
+            }
+
             InitializeActionHandlerPayload();
         }
 
@@ -325,8 +331,8 @@ namespace RcmReprotectAgent.Service
         }
 
         /// <summary>
-        /// Deletes the disk's resync-required marker; it runs each time the payload is prepared, so
-        /// a marker left by an earlier run is cleared.
+        /// Deletes the disk's resync-required marker; it runs before each start of the sync
+        /// process, so a marker left by an earlier run is cleared.
         /// </summary>
         private void ResetResyncRequired()
         {
@@ -349,10 +355,6 @@ namespace RcmReprotectAgent.Service
             // We only map the settings for the action for this particular disk
             lock (agentSettingsLockObject)
             {
-                // Runs inside the lock, so a refresh and a process start cannot clear the marker
-                // and build the payload at the same time.
-                ResetResyncRequired();
-
                 var refreshedSettings = RefreshedAgentSettings;
                 var allPairsSettings = refreshedSettings.ReplicationSettings[this.RcmActionSignature.SourceMachineId];
                 var protectedMachineTelemetrySettings = refreshedSettings.ComponentTelemetrySettings.TelemetrySettings[this.RcmActionSignature.SourceMachineId];
