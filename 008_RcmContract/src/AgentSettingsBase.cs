@@ -153,7 +153,7 @@ namespace RcmContract
                 this.RcmJobs.Add(RcmDataContractUtils<RcmJob>.RcmDeepClone(job));
             }
 
-            // IsPrivateEndpointEnabled is not copied here and keeps this object's value.
+            this.IsPrivateEndpointEnabled = agentSettings.IsPrivateEndpointEnabled;
             this.ComponentMsgContext = agentSettings.ComponentMsgContext;
             this.SettingsSyncTrackingId = agentSettings.SettingsSyncTrackingId;
             this.ApplicationInsightsInstrumentationKey = agentSettings.ApplicationInsightsInstrumentationKey;
