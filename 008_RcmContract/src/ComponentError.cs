@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -135,18 +136,20 @@ namespace RcmContract
             ComponentError other = obj as ComponentError;
             if (other == null)
                 return false;
+            Dictionary<string, string> otherParameters = other.MessageParameters ?? new Dictionary<string, string>();
+            Dictionary<string, string> thisParameters = this.MessageParameters ?? new Dictionary<string, string>();
 
             // The parameter dictionaries match when the counts are equal and no pair of the other
             // is missing here; with equal counts and unique keys that means equal content
-            // regardless of order. A deserialized null dictionary makes this throw.
+            // regardless of order. A deserialized null dictionary is read as empty.
             return other.ComponentId == this.ComponentId &&
                 other.ErrorCode == this.ErrorCode &&
                 other.Message == this.Message &&
                 other.PossibleCauses == this.PossibleCauses &&
                 other.RecommendedAction == this.RecommendedAction &&
                 other.Severity == this.Severity &&
-                other.MessageParameters.Count == this.MessageParameters.Count &&
-                !other.MessageParameters.Except(this.MessageParameters).Any();
+                otherParameters.Count == thisParameters.Count &&
+                !otherParameters.Except(thisParameters).Any();
         }
 
         /// <summary>
@@ -155,8 +158,8 @@ namespace RcmContract
         /// <returns>Hash code</returns>
         public override int GetHashCode()
         {
-            // The parameters are joined in enumeration order, so dictionaries equal for Equals but
-            // filled in a different order can hash differently. A null field joins as empty, so a
+            // The parameters are joined in key order, so dictionaries equal for Equals hash the same
+            // whatever order they were filled in. A null field joins as empty, so a
             // null and an empty string give the same hash.
             return string.Join("_",
                 this.ComponentId,
@@ -165,7 +168,7 @@ namespace RcmContract
                 this.PossibleCauses,
                 this.RecommendedAction,
                 this.Severity,
-                string.Join(",", this.MessageParameters.Select(kv => kv.Key + "=" + kv.Value).ToArray())).GetHashCode();
+                string.Join(",", (this.MessageParameters ?? new Dictionary<string, string>()).OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value).ToArray())).GetHashCode();
         }
     }
 }
