@@ -49,8 +49,13 @@ namespace RcmContract
             /// <returns>Returns deserialized object</returns>
             public override object ReadJson(JsonReader reader, System.Type objectType, object existingValue, JsonSerializer serializer)
             {
-                // A null JSON value or invalid address text makes Parse throw, so a malformed
-                // address fails the whole deserialization.
+                // A null JSON value yields a null address; invalid address text makes Parse throw,
+                // so a malformed address fails the whole deserialization.
+                if (reader.TokenType == JsonToken.Null)
+                {
+                    return null;
+                }
+
                 return IPAddress.Parse((string)reader.Value);
             }
         }
