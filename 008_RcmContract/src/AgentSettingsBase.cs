@@ -140,11 +140,10 @@ namespace RcmContract
         /// <param name="machineId">Protected machine for which agent settings is being retrieved.</param>
         public virtual void CopyAgentSettings(AgentSettingsBase agentSettings, string machineId)
         {
-            // Adds to this object's own tunables, so copying into an object that already holds a
-            // key throws ArgumentException.
+            // Adds to this object's own tunables; a key already held here is overwritten.
             foreach (string tunableKey in agentSettings.Tunables.Keys)
             {
-                this.Tunables.Add(tunableKey, agentSettings.Tunables[tunableKey]);
+                this.Tunables[tunableKey] = agentSettings.Tunables[tunableKey];
             }
 
             foreach (var job in agentSettings.RcmJobs)

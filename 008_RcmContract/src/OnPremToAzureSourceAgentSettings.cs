@@ -100,10 +100,10 @@ namespace RcmContract
         public void CopyAgentSettings(OnPremToAzureSourceAgentSettings agentSettings)
         {
             // Throws if agentSettings or its Tunables is null. Adds to the existing tunables, so a
-            // key already present here throws, and keys absent from the source are kept.
+            // key already present here is overwritten, and keys absent from the source are kept.
             foreach (var key in agentSettings.Tunables.Keys)
             {
-                this.Tunables.Add(key, agentSettings.Tunables[key]);
+                this.Tunables[key] = agentSettings.Tunables[key];
             }
 
             // The transport fields are plain strings, so they are assigned directly; the object
