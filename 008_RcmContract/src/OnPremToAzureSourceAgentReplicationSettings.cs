@@ -53,10 +53,9 @@ namespace RcmContract
             if (other == null)
                 return false;
 
-            // Beyond the base comparison, only the monitoring settings are compared, and by
-            // reference, so equal but separate instances make the objects unequal.
+            // Beyond the base comparison, only the monitoring settings are compared, by value.
             return base.Equals(obj) &&
-                other.VmMonitoringMsgSettings == this.VmMonitoringMsgSettings;
+                object.Equals(other.VmMonitoringMsgSettings, this.VmMonitoringMsgSettings);
         }
 
         /// <summary>

@@ -142,9 +142,8 @@ namespace RcmContract
                 return false;
             }
 
-            // Monitoring settings are compared with ==, which on class types checks reference and
-            // not MonitoringMsgSettings.Equals.
-            if (other.VmMonitoringMsgSettings == this.VmMonitoringMsgSettings &&
+            // Monitoring settings are compared by value through MonitoringMsgSettings.Equals.
+            if (object.Equals(other.VmMonitoringMsgSettings, this.VmMonitoringMsgSettings) &&
                 other.RcmJobs.Count == this.RcmJobs.Count &&
                 other.RcmProtectionPairActions.Count == this.RcmProtectionPairActions.Count &&
                 other.RcmReplicationPairActions.Count == this.RcmReplicationPairActions.Count
