@@ -33,10 +33,10 @@ namespace AzureStorageHelpers
 
                 // The insertion callback may return extra related entities; these are written in
                 // the same call as the caller's entities. A null result adds nothing.
-                var l = await this.InvokeInsertionCallbackAsync(e, context);
-                if (l != null)
+                var extraEntities = await this.InvokeInsertionCallbackAsync(e, context);
+                if (extraEntities != null)
                 {
-                    addnlEntitiesToInsert.AddRange(l);
+                    addnlEntitiesToInsert.AddRange(extraEntities);
                 }
             });
 
@@ -108,10 +108,10 @@ namespace AzureStorageHelpers
 
                 // The insertion callback may return extra related entities; these are written in
                 // the same call as the caller's entities. A null result adds nothing.
-                var l = await this.InvokeInsertionCallbackAsync(e, context);
-                if (l != null)
+                var extraEntities = await this.InvokeInsertionCallbackAsync(e, context);
+                if (extraEntities != null)
                 {
-                    addnlEntitiesToInsert.AddRange(l);
+                    addnlEntitiesToInsert.AddRange(extraEntities);
                 }
             });
 

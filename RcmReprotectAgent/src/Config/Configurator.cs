@@ -475,19 +475,19 @@ namespace RcmReprotectAgent.Config
             using (new SingletonApp(this.LoggerInstance, this.SvcProperties))
             {
                 // Fresh IDs are generated here because this call has no caller input to take them
-                // from; activityIdds must stay a Guid string, since it is parsed just below and a
+                // from; activityId must stay a Guid string, since it is parsed just below and a
                 // non-Guid value would throw before any work is done.
-                string clientRequestIdds = Guid.NewGuid().ToString();
-                string activityIdds = Guid.NewGuid().ToString();
+                string clientRequestId = Guid.NewGuid().ToString();
+                string activityId = Guid.NewGuid().ToString();
                 // The suffix is added only to the client request id, never to the activity id, so
                 // the activity id still parses as a Guid while the request id marks these calls in
                 // logs.
-                clientRequestIdds += "/resyncduetoAadIssue";
+                clientRequestId += "/resyncduetoAadIssue";
 
                 this.LoggerInstance.MergeLogContext(new LogContext
                 {
-                    ClientRequestId = clientRequestIdds,
-                    ActivityId = Guid.Parse(activityIdds)
+                    ClientRequestId = clientRequestId,
+                    ActivityId = Guid.Parse(activityId)
                 });
 
                 // Settings are fetched for all machines from RCM, not read from the local settings
@@ -575,8 +575,8 @@ namespace RcmReprotectAgent.Config
                                     },
                                     new ClientOperationContext
                                     {
-                                        ActivityId = activityIdds.ToString(),
-                                        ClientRequestId = clientRequestIdds,
+                                        ActivityId = activityId,
+                                        ClientRequestId = clientRequestId,
                                         UserHeaders = new Dictionary<string, string>
                                         {
                                             {

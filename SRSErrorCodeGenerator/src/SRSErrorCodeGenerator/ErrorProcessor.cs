@@ -491,7 +491,6 @@ namespace SRSErrorCodeGenerator
 
                 // The named parameters class is generated only for non-extension components.
                 bool isExtensionComponent = false;
-                List<ErrorType> Errors2 = this.componentToErrorsMap[component];
                 // For the extension component no NamedParameters class is written, but its keys
                 // are still collected. Those keys are cleared again inside the generators that
                 // follow.
@@ -514,7 +513,7 @@ namespace SRSErrorCodeGenerator
                         sw.WriteLine(namespaceStartingLines[i]);
                     }
 
-                    foreach (ErrorType error in Errors2)
+                    foreach (ErrorType error in Errors)
                     {
                         StringBuilder sb = new StringBuilder(error.Message);
 
@@ -538,7 +537,7 @@ namespace SRSErrorCodeGenerator
                 } else {
                     // Get unique parameters across all messages.
                     namedParamKeys = new HashSet<string>();
-                    foreach (ErrorType error in Errors2)
+                    foreach (ErrorType error in Errors)
                     {
                         foreach (ErrorProcessor.ErrorStringType errorStringType
                             in Enum.GetValues(typeof(ErrorProcessor.ErrorStringType)))

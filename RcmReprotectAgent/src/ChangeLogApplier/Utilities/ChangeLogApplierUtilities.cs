@@ -34,11 +34,11 @@ namespace RcmReprotectAgent.ChangeLogApplier.Utilities
                 // Only the records present before this step are examined; fragments re-queued
                 // during the pass go to the back and are not checked again against the same new
                 // record.
-                var numberOfModulesProcesssed = processedChangeRecords.Count;
-                while (numberOfModulesProcesssed > 0)
+                var recordsLeftToCheck = processedChangeRecords.Count;
+                while (recordsLeftToCheck > 0)
                 {
                     var currentChangeRecord = processedChangeRecords.Dequeue();
-                    numberOfModulesProcesssed--;
+                    recordsLeftToCheck--;
 
                     if (newChangeRecord.Disjoint(currentChangeRecord))
                     {
