@@ -66,9 +66,7 @@ namespace AzureStorageHelpers
         /// </summary>
         public string GetSharedAccessSignature(string groupPolicyIdentifier, TimeSpan expiresIn, BlobPermissions blobAccessPermissions = BlobPermissions.Read)
         {
-            // The cast is applied to what GetSasPermissions returns; GetSasToken assigns the same
-            // call's result with no cast.
-            SharedAccessBlobPermissions saccBlobsPerm = (SharedAccessBlobPermissions)BlobHelper.GetSasPermissions(blobAccessPermissions);
+            SharedAccessBlobPermissions saccBlobsPerm = BlobHelper.GetSasPermissions(blobAccessPermissions);
 
             // The new permissions object holds only this one policy, and SetPermissions replaces
             // the container's whole set, so any other stored policies are removed and public

@@ -187,8 +187,7 @@ namespace AzureStorageHelpers
             try
             {
                 OperationContext context = StorageHelperExtensions.GetOperationContext();
-                bool containerExists =  container.Exists(requestOptions: null, operationContext: context);
-                return containerExists;
+                return container.Exists(requestOptions: null, operationContext: context);
             }
             catch (StorageException ex)
             {

@@ -336,8 +336,7 @@ namespace LoggerInterface
         /// <param name="message">Event information or error message.</param>
         public void LogEvent(CallInfo callerInfo, GenericEvent genericEvent, string message)
         {
-            var traceEventType = TraceEventType.Information;
-            this.LogGenericEvent(callerInfo, traceEventType, genericEvent, LogOptions.None, message);
+            this.LogGenericEvent(callerInfo, TraceEventType.Information, genericEvent, LogOptions.None, message);
         }
 
         /// <summary>

@@ -151,8 +151,7 @@ namespace RcmContract
             {
                 // Only the jobs are compared item by item, sorted by Id so order does not matter;
                 // pair actions are compared by count.
-                bool isEqual = other.RcmJobs.OrderBy(j => j.Id).SequenceEqual(this.RcmJobs.OrderBy(j => j.Id));
-                return isEqual;
+                return other.RcmJobs.OrderBy(j => j.Id).SequenceEqual(this.RcmJobs.OrderBy(j => j.Id));
             }
 
             return false;

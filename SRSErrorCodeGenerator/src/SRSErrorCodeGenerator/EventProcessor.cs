@@ -276,9 +276,8 @@ namespace SRSErrorCodeGenerator
             ForEachEvent(eventsConfigCollection, delegate (SRSEventsType eventsList, SRSEventType srsEvent)
             {
                 string str;
-                int num = totalEventsCount;
-                totalEventsCount = num + 1;
-                if (ids.TryGetValue((int)srsEvent.Code, out str))
+                totalEventsCount++;
+                if (ids.TryGetValue(srsEvent.Code, out str))
                 {
                     Console.WriteLine("Failed to parse events config xml!!!!Duplicate event id found Id:{0}, Name{1}", srsEvent.Code, srsEvent.Name);
                     throw new InvalidOperationException(string.Format("Failed to parse events config xml!!!!Duplicate event id found Id:{0}, Name{1}", srsEvent.Code, srsEvent.Name));
@@ -313,7 +312,7 @@ namespace SRSErrorCodeGenerator
                         eventsList.MaxEventcode
                     }));
                 }
-                ids.Add((int)srsEvent.Code, string.Empty);
+                ids.Add(srsEvent.Code, string.Empty);
             }
             );
             Console.WriteLine("Total events Found: {0}", totalEventsCount);

@@ -101,9 +101,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Downloader.Impl
                 // and publiclyVisible allows GetBuffer to return this same array without a copy.
                 var stream = new System.IO.MemoryStream(buffer, 0, (int)payloadSize, false, true);
                 // The returned object owns the stream; disposing it frees the buffer.
-                var result = new DownloadedDifferentialFile(differentialFile, stream, LoggerInstance);
-                
-                return result;
+                return new DownloadedDifferentialFile(differentialFile, stream, LoggerInstance);
             }
             catch (Exception exception)
             {
