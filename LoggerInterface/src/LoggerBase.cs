@@ -633,7 +633,7 @@ namespace LoggerInterface
         /// <param name="message">message to be split </param>
         /// <param name="chunkSize">Size of the chunk e.g 18000 Note try to keep it less than 20000 because we convert it into unicode string as we log .. Also we need to reserve few bytes to attach continutation Log Id</param>
         /// <returns></returns>
-        public List<string> GetChunksList(string message, int chunkSize = 18000, Guid? continuationId = null)
+        public List<string> GetChunksList(string message, int chunkSize = EventBase.MaxMessageSize, Guid? continuationId = null)
         {
             var messages = new List<string>();
 
@@ -702,7 +702,7 @@ namespace LoggerInterface
                     return;
                 }
 
-                var messages = this.GetChunksList(message, 18000, continuationId);
+                var messages = this.GetChunksList(message, EventBase.MaxMessageSize, continuationId);
 
                 // The first chunk keeps the event's original id and name; they are changed only
                 // after it has been written.

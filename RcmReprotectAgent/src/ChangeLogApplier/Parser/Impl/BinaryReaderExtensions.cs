@@ -71,7 +71,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
 
             // The checksum comes first in the version 1 header, while version 2 puts the version
             // info ahead of it; the two readers are not interchangeable.
-            header.Md5Checksum = reader.ReadBytes(16);
+            header.Md5Checksum = reader.ReadBytes(ChangeLogParserConstants.Md5ByteLength);
             reader.Read(out header.SvId);
             reader.Read(out header.OriginHost);
             reader.Read(out header.OriginVolumeGroup);
@@ -90,7 +90,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             // The version info is read before the checksum here, which gives a different byte
             // layout from SvdHeaderV1.
             reader.Read(out header.Version);
-            header.Md5Checksum = reader.ReadBytes(16);
+            header.Md5Checksum = reader.ReadBytes(ChangeLogParserConstants.Md5ByteLength);
             reader.Read(out header.SvId);
             reader.Read(out header.OriginHost);
             reader.Read(out header.OriginVolumeGroup);

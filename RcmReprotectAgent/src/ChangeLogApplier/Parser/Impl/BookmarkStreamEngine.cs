@@ -98,7 +98,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             pinnedArray.Free();
 
             // bit 0 of flag is set, record size is present in next ulong
-            int bitExt = ((svdHeader4Byte.Flags & 0x1) == 0x1) ? 1 : 0;
+            int bitExt = ((svdHeader4Byte.Flags & ChangeLogParserConstants.LengthBit) == ChangeLogParserConstants.LengthBit) ? 1 : 0;
 
             ulong headerSize = (ulong)((bitExt != 0) ? Marshal.SizeOf(typeof(StreamRecordHeader8B)) : Marshal.SizeOf(typeof(StreamRecordHeader4B)));
 

@@ -355,7 +355,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             // Same adjustGent done whle populating metadata.TimeStampLastChange.TimeInHundNanoSecondsFromJan1601
             if (parserSettings.SourceOperatingSytem != SvOsVal.SvWinOs)
             {
-                fileNameTs += 116444736000000000;
+                fileNameTs += ChangeLogParserConstants.SvEpochDiff;
             }
 
             // Validate end timestamp
@@ -652,7 +652,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
 
             if (parserSettings.SourceOperatingSytem != SvOsVal.SvWinOs)
             {
-                tsV2.TimeInHundNanoSecondsFromJan1601 += 116444736000000000;
+                tsV2.TimeInHundNanoSecondsFromJan1601 += ChangeLogParserConstants.SvEpochDiff;
             }
 
             metadata.TimeStampFirstChange = tsV2;
@@ -681,7 +681,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             // add 116444736000000000 to bring to common numbering
             if (parserSettings.SourceOperatingSytem != SvOsVal.SvWinOs)
             {
-                timeStamp.TimeInHundNanoSecondsFromJan1601 += 116444736000000000;
+                timeStamp.TimeInHundNanoSecondsFromJan1601 += ChangeLogParserConstants.SvEpochDiff;
             }
             
             // Use metadata timestamp to set dirty block timestamp.
@@ -713,7 +713,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
 
             if (parserSettings.SourceOperatingSytem != SvOsVal.SvWinOs)
             {
-                tsV2.TimeInHundNanoSecondsFromJan1601 += 116444736000000000;
+                tsV2.TimeInHundNanoSecondsFromJan1601 += ChangeLogParserConstants.SvEpochDiff;
             }
 
             metadata.TimeStampLastChange = tsV2;
@@ -742,7 +742,7 @@ namespace RcmReprotectAgent.ChangeLogApplier.Parser.Impl
             // add 116444736000000000 to bring to common numbering
             if (parserSettings.SourceOperatingSytem != SvOsVal.SvWinOs)
             {
-                timeStamp.TimeInHundNanoSecondsFromJan1601 += 116444736000000000;
+                timeStamp.TimeInHundNanoSecondsFromJan1601 += ChangeLogParserConstants.SvEpochDiff;
             }
 
             metadata.TimeStampLastChange = timeStamp;
