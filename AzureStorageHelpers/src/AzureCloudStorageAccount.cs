@@ -24,11 +24,8 @@ namespace AzureStorageHelpers
         public AzureCloudStorageAccount(StorageCredentials storageCredentials, Uri blobEndpoint, Uri queueEndpoint,  Uri tableEndpoint, Uri fileEndpoint)
             : this(new CloudStorageAccount(storageCredentials, blobEndpoint, queueEndpoint, tableEndpoint, fileEndpoint))
         {
-            // If the credentials carry no account name, the name is taken
-            // from the first label of the first endpoint host that is present. For example,
-            // "myacct.blob.core.windows.net" gives "myacct".
-            var endpoint = SclCloudStorageAccount.BlobEndpoint ?? SclCloudStorageAccount.QueueEndpoint ?? SclCloudStorageAccount.TableEndpoint;
-            this.StorageAccountName = string.IsNullOrEmpty(this.StorageAccountName) ? endpoint?.Host.Split('.')?.FirstOrDefault() : this.StorageAccountName;
+            // The constructor chained to takes the name from the credentials or, for example,
+            // "myacct" from "myacct.blob.core.windows.net" when the credentials carry none.
         }
 
         /// <summary>
