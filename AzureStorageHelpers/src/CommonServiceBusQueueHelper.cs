@@ -221,12 +221,12 @@ namespace AzureStorageHelpers
         /// <exception cref="MessagingException">Thrown when an unrecoverable failure occurred.</exception>
         public Task SendAsync(AzureServiceBusMessage msg, CancellationToken cancellationToken = default(CancellationToken))
         {
-            // The policy runs synchronously and returns the task from the delegate, so retries
-            // depend on how the policy handles a returned task rather than awaiting it.
-            return this.RetryPolicy.Execute(
-                async (ctx, cToken) =>
+            // The synchronous policy waits for each send on a pool thread, so a send that fails
+            // in its task is retried like a failed Send.
+            return Task.Run(() => this.RetryPolicy.Execute(
+                (ctx, cToken) =>
                 {
-                    await InvokeAsync(
+                    InvokeAsync(
                         async () =>
                         {
                             if (msg.Message.IsBodyConsumed)
@@ -241,10 +241,10 @@ namespace AzureStorageHelpers
                                 await this.QueueClient.SendAsync(msg.Message);
                             }
                         },
-                        operationName: CallInfo.Site().MethodName);
+                        operationName: CallInfo.Site().MethodName).GetAwaiter().GetResult();
                 },
                 new Context("SendAsync"),
-                cancellationToken);
+                cancellationToken));
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Identity.Client;
 using Microsoft.ServiceBus.Messaging;
+using Polly;
 using Xunit;
 
 namespace AzureStorageHelpers.Tests
@@ -49,6 +50,12 @@ namespace AzureStorageHelpers.Tests
             again.Complete();
             Assert.True(queue.IsQueueEmpty());
             Assert.Equal(0, ns.QueueMessageCount(name));
+
+            // The policy sees a send that fails in its task: here it creates the missing queue, and the retry is sent.
+            var late = Env.Unique("q");
+            var retried = new ServiceBusQueueHelper(Bus.Conn, late, retryPolicy: Policy.Handle<AzureMessagingException>().Retry(1, (e, n) => ns.CreateQueue(late)));
+            retried.SendAsync("async").Wait();
+            Assert.Equal("async", retried.Receive(Bus.Short).Content);
         }
 
         [Fact]

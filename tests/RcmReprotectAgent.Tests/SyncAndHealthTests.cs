@@ -114,6 +114,20 @@ public class SyncAndHealthTests : IDisposable
         Assert.Empty(SendVmHealth(null)["DiskHealthDetails"]);
     }
 
+    [Fact]
+    public void VmHealthRunOnSettingsWithoutItsMachineIsLoggedByTheHandler()
+    {
+        var handler = new ReportVmHealthActionHandler(
+            new RcmActionSignature("machine-1_ReportVmHealth", "ReportVmHealth", "machine-1", null),
+            ServiceSettings.Instance.GetSettings());
+        var refreshed = ServiceSettings.Instance.GetSettings();
+        refreshed.ReplicationSettings.Clear();
+        handler.RefreshSettings(refreshed);
+        handler.Start();
+        WaitFor(() => Log.Contains("Failed to send Vm health message for machine 'machine-1'."));
+        handler.Stop();
+    }
+
     /// <summary>
     /// Writes the disk's state file with a last applied change of the given age (none: no file),
     /// runs the VM health job once and returns the message body that RCM received.

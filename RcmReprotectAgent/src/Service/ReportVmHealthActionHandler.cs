@@ -284,12 +284,12 @@ namespace RcmReprotectAgent.Service
         /// </summary>
         protected sealed override void PerformWorkOneInvocation()
         {
-            // Picks up any settings refreshed since the last run before anything is read; this
-            // sits outside the try, so a failure here reaches the caller.
-            InitializeActionHandlerPayload();
-            
             try
             {
+                // Picks up any settings refreshed since the last run before anything is read; a
+                // failure here is logged like a failed send.
+                InitializeActionHandlerPayload();
+
                 // A fresh request id per run keeps the traces of each periodic report apart.
                 this.clientRequestId = Guid.NewGuid().ToString();
                 SetLogContext();
